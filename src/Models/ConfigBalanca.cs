@@ -1,4 +1,4 @@
-namespace PDV_Galdelia.Models
+namespace PDV_Galdelia.Models.Entities
 {
     using System.IO.Ports;
 

@@ -1,4 +1,4 @@
-namespace PDV_Galdelia.Models
+namespace PDV_Galdelia.Models.Entities
 {
     /// <summary>
     /// Representa um item individual adicionado a uma venda em andamento.

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using PDV_Galdelia.Models.DTOs;
 
 namespace PDV_Galdelia.Models
 {

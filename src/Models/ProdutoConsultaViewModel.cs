@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using PDV_Galdelia.Models.Entities;
 
 namespace PDV_Galdelia.Models
 {

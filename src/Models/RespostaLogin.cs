@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
+using PDV_Galdelia.Models.Entities;
 
 namespace PDV_Galdelia.Models
 {

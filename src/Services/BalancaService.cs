@@ -2,10 +2,11 @@ using System;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
 using System.Threading.Tasks;
 using System.Linq;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Hardware
 {
     public static partial class BalancaService
     {

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.Data;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Business
 {
     public class CaixaService
     {

@@ -1,6 +1,6 @@
 using System.Net.NetworkInformation;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Business
 {
     /// <summary>
     /// GetIsNetworkAvailable reports only that some non-loopback interface is up. It does not prove

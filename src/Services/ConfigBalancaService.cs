@@ -1,7 +1,9 @@
 using System.Threading.Tasks;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.Data;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Hardware
 {
     public class ConfigBalancaService
     {

@@ -1,8 +1,11 @@
 using System;
 using System.Threading.Tasks;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.Data;
+using static PDV_Galdelia.Services.Hardware.ImpressaoService;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Business
 {
     public class CupomFechamentoService
     {

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Security.Cryptography;
 using System.Windows;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Data
 {
     /// <summary>
     /// Single process-wide access point to the local SQLite file; every public write or read that

@@ -1,4 +1,6 @@
 using PDV_Galdelia.Models;
+using RequisicaoFechamento = PDV_Galdelia.Models.DTOs.RequisicaoFechamento;
+using RespostaFechamentoApi = PDV_Galdelia.Models.DTOs.RespostaFechamentoApi;
 using System;
 using System.Net.Http;
 using System.Text;
@@ -6,7 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.API
 {
     /// <summary>
     /// Each instance owns its own HttpClient with the Token header set once in the constructor.

@@ -5,8 +5,13 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Services.Business;
+using PDV_Galdelia.Services.Hardware;
+using PDV_Galdelia.Services.UI;
+using ItemVendaResposta = PDV_Galdelia.Models.DTOs.ItemVendaResposta;
+using RespostaVendaComPdf = PDV_Galdelia.Models.DTOs.RespostaVendaComPdf;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.API
 {
     /// <summary>
     /// Returns Sucesso=false whenever the sale was not accepted, so the caller can keep it for a

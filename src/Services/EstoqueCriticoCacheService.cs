@@ -1,11 +1,12 @@
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Effects;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Data
 {
     /// <summary>
     /// In-memory only: contents are lost on restart and hold whatever product ids the last updates

@@ -1,9 +1,10 @@
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Services.Data;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Business
 {
     public class FechamentoService
     {

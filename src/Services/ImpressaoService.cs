@@ -7,8 +7,12 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using QRCoder;
 using PdfiumViewer;
+using PDV_Galdelia.Models.DTOs;
+using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.Data;
+using PDV_Galdelia.Services.Layouts;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Hardware
 {
     /// <summary>
     /// Prints receipts as rendered PDF pages through the Windows spooler, then sends raw ESC/POS

@@ -1,4 +1,5 @@
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -7,7 +8,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
-namespace PDV_Galdelia.Services;
+namespace PDV_Galdelia.Services.Hardware;
 
 public partial class LeitorBalancaService
 {

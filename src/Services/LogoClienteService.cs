@@ -1,4 +1,5 @@
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Services.Business;
 using System;
 using System.Net.Http;
 using System.Text;

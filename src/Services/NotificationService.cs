@@ -1,7 +1,8 @@
+using PDV_Galdelia.Services.Data;
 using PDV_Galdelia.Views;
 using System.Windows;
 
-namespace PDV_Galdelia.Services;
+namespace PDV_Galdelia.Services.UI;
 
 /// <summary>
 /// Modal dialogs that dim the main window while they are open.

@@ -5,7 +5,7 @@ using System.Drawing.Printing;
 using System.IO;
 using System.Windows;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Hardware
 {
     /// <summary>
     /// Gerencia a instalação, verificação e configuração de drivers e impressoras

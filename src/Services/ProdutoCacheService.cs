@@ -1,11 +1,12 @@
 using Microsoft.Data.Sqlite;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Data
 {
     /// <summary>
     /// Singleton in-memory copy of the Produtos table, used for barcode and ID lookups without a

@@ -6,11 +6,15 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.Data;
+using ProdutoPagina = PDV_Galdelia.Models.DTOs.ProdutoPagina;
+using RespostaLoginPaginada = PDV_Galdelia.Models.DTOs.RespostaLoginPaginada;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Data;
 
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Business
 {
     /// <summary>
     /// Syncs the local product table with the remote catalogue and adjusts stock for sales and

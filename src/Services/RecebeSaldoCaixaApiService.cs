@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Services.Data;
 
 namespace PDV_Galdelia.Services
 {

@@ -1,6 +1,9 @@
-namespace PDV_Galdelia.Services
+namespace PDV_Galdelia.Services.Business
 {
     using PDV_Galdelia.Models;
+    using PDV_Galdelia.Models.DTOs;
+    using PDV_Galdelia.Models.Entities;
+    using PDV_Galdelia.Services.Data;
     using System;
     using System.Collections.Generic; // Necessário para List<>
     using System.Linq; // Necessário para .Sum() e .ToList()

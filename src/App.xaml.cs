@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PDV_Galdelia
+{
+    public partial class App : Application
+    {
+    }
+}
