@@ -19,6 +19,20 @@ namespace PDV_Galdelia.Services.Business
             return _sessaoAtual; // Retorna a instância estática
         }
 
+        /// <summary>
+        /// Ao iniciar o programa, retoma como atual a última sessão que ficou aberta no banco (sem
+        /// DataFechamento). Retorna null quando não há sessão aberta.
+        /// </summary>
+        public async Task<SessaoCaixa?> RetomarSessaoAbertaAsync()
+        {
+            var abertas = await _dbService.ConsultarAsync<SessaoCaixa>(@"
+                SELECT Id, DataAbertura, ValorAbertura, NomeUsuario, AberturaSincronizada, FechamentoSincronizado
+                FROM SessaoCaixa WHERE DataFechamento IS NULL ORDER BY Id DESC LIMIT 1");
+
+            _sessaoAtual = abertas.FirstOrDefault();
+            return _sessaoAtual;
+        }
+
         public async Task<SessaoCaixa> AbrirNovoCaixa(SessaoCaixa novaSessao)
         {
             // The semaphore serializes use of the single shared connection. last_insert_rowid is

@@ -1,6 +1,7 @@
 using PDV_Galdelia.Services.Data;
 using PDV_Galdelia.Views;
 using System.Windows;
+using System.Windows.Interop;
 
 namespace PDV_Galdelia.Services.UI;
 
@@ -20,8 +21,16 @@ public static class NotificationService
         }
     }
 
+    /// <summary>
+    /// A window that was already closed (or never shown) has no handle and cannot own a dialog;
+    /// such an owner counts as none.
+    /// </summary>
+    private static Window? DonoValido(Window? owner)
+        => owner != null && new WindowInteropHelper(owner).Handle != IntPtr.Zero ? owner : null;
+
     public static void ShowAlert(string message, string title = "Aviso", TipoMensagem tipo = TipoMensagem.Informacao, Window? owner = null)
     {
+        owner = DonoValido(owner);
         GerenciarBackdrop(owner, true);
 
         var win = new MessageBoxWindow(message, title, tipo) { Owner = owner };
@@ -33,6 +42,7 @@ public static class NotificationService
 
     public static bool AskQuestion(string message, TipoConfirmacao tipo = TipoConfirmacao.Pergunta, Window? owner = null)
     {
+        owner = DonoValido(owner);
         GerenciarBackdrop(owner, true);
 
         var win = new ConfirmacaoWindow(message, tipo) { Owner = owner };

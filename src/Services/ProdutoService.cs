@@ -9,10 +9,12 @@ using PDV_Galdelia.Models;
 using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.Data;
 using ProdutoPagina = PDV_Galdelia.Models.DTOs.ProdutoPagina;
+using RequisicaoLogin = PDV_Galdelia.Models.DTOs.RequisicaoLogin;
 using RespostaLoginPaginada = PDV_Galdelia.Models.DTOs.RespostaLoginPaginada;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Data;
+using System.Globalization;
 
 namespace PDV_Galdelia.Services.Business
 {
@@ -210,6 +212,66 @@ namespace PDV_Galdelia.Services.Business
             }
         }
         
+        /// <summary>
+        /// Login na retaguarda pela mesma rota das páginas de produtos. A senha vai como hash
+        /// SHA-256 (hexadecimal), o mesmo que fica em SenhaHashLocal e que as páginas seguintes
+        /// enviam como senha. Aceito o login, grava o RPO, o usuário, o hash, o id do usuário e os
+        /// dados da empresa, e salva a primeira página de produtos que vem na resposta. Retorna a
+        /// mensagem de erro para a tela, ou null quando o login foi aceito.
+        /// </summary>
+        public async Task<string?> EfetuarLoginAsync(string rpo, string usuario, string senha, decimal suprimento)
+        {
+            string senhaHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(senha)));
+            RespostaLoginPaginada? respostaApi;
+
+            try
+            {
+                var requisicao = new RequisicaoLogin
+                {
+                    Rpo = rpo,
+                    Usuario = usuario,
+                    Senha = senhaHash,
+                    Suprimento = suprimento.ToString("F2", CultureInfo.InvariantCulture)
+                };
+
+                using var request = new HttpRequestMessage(HttpMethod.Post, UrlEndpointLogin);
+                request.Content = new StringContent(JsonSerializer.Serialize(requisicao), Encoding.UTF8, "application/json");
+
+                using var response = await _client.SendAsync(request);
+                string jsonResposta = await response.Content.ReadAsStringAsync();
+                respostaApi = JsonSerializer.Deserialize<RespostaLoginPaginada>(jsonResposta);
+
+                // A retaguarda explica a recusa em "erro", mesmo quando responde com erro HTTP.
+                if (!string.IsNullOrEmpty(respostaApi?.Erro))
+                    return respostaApi.Erro;
+
+                if (!response.IsSuccessStatusCode || string.IsNullOrEmpty(respostaApi?.IdUsuario))
+                    return $"A retaguarda não aceitou o login (HTTP {(int)response.StatusCode}).";
+            }
+            catch (Exception ex)
+            {
+                return $"Não foi possível falar com a retaguarda: {ex.Message}";
+            }
+
+            await _databaseService.SalvarConfigAsync("RPO", rpo);
+            await _databaseService.SalvarConfigAsync("UltimoUsuario", usuario);
+            await _databaseService.SalvarConfigAsync("SenhaHashLocal", senhaHash);
+            await _databaseService.SalvarConfigAsync("IdUsuarioLocal", respostaApi.IdUsuario);
+            await _databaseService.SalvarConfigAsync("NomeFantasia", respostaApi.NomeFantasia ?? string.Empty);
+            await _databaseService.SalvarConfigAsync("Cnpj", respostaApi.Cnpj ?? string.Empty);
+            await _databaseService.SalvarConfigAsync("Endereco", respostaApi.Endereco ?? string.Empty);
+            await _databaseService.SalvarConfigAsync("ChavePix", respostaApi.ChavePix ?? string.Empty);
+
+            var primeiraPagina = respostaApi.Produtos?.FirstOrDefault()?.Itens;
+            if (primeiraPagina != null)
+            {
+                await UpsertPaginaProdutosLocalmenteAsync(primeiraPagina);
+                _estoqueCriticoCache.AtualizarCache(primeiraPagina);
+            }
+
+            return null;
+        }
+
         /// <summary>
         /// Deletes every product inside one transaction while holding the semaphore. It does not
         /// clear the product caches.

@@ -27,4 +27,22 @@ public class CaixaTests : BancoDeTeste
         await caixa.MarcarFechamentoComoSincronizadoAsync(sessao.Id);
         Assert.Empty(await caixa.ObterFechamentosNaoSincronizadosAsync());
     }
+
+    [Fact]
+    public async Task CaixaQueFicouAbertoNoBancoERetomadoAoIniciar()
+    {
+        var caixa = new CaixaService();
+        var aberta = await AbrirCaixaAsync(80m);
+
+        var retomada = await caixa.RetomarSessaoAbertaAsync();
+
+        Assert.NotNull(retomada);
+        Assert.NotSame(aberta, retomada);
+        Assert.Same(retomada, CaixaService.GetSessaoAtual());
+        Assert.Equal((aberta.Id, 80m, "maria", aberta.DataAbertura), (retomada.Id, retomada.ValorAbertura, retomada.NomeUsuario, retomada.DataAbertura));
+
+        await caixa.FecharCaixaAtualAsync(0m, 0m, "");
+        Assert.Null(await caixa.RetomarSessaoAbertaAsync());
+        Assert.Null(CaixaService.GetSessaoAtual());
+    }
 }

@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.Business;
+using PDV_Galdelia.Services.Data;
+using PDV_Galdelia.Services.UI;
+
+namespace PDV_Galdelia.Views
+{
+    /// <summary>
+    /// Tela de venda: o carrinho da venda em andamento, o total e os atalhos de teclado que levam
+    /// às outras telas.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private static readonly CultureInfo Brasil = new CultureInfo("pt-BR");
+
+        private readonly DatabaseService _dbService = DatabaseService.Instance;
+        private readonly ProdutoService _produtoService = new ProdutoService();
+        private readonly VendaService _vendaService = new VendaService();
+
+        // Carrinho da venda em andamento
+        private readonly List<ItemVenda> _itensVenda = new List<ItemVenda>();
+
+        // Dados que uma venda refeita traz da venda original para a próxima finalização.
+        private string _cpfNota = string.Empty;
+        private string _tipoDesconto = string.Empty;
+        private decimal _valorDesconto;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            ItensDataGrid.ItemsSource = _itensVenda;
+        }
+
+        private async void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            await RecarregarConfiguracoesVisuaisAsync();
+
+            TxtLoja.Text = await _dbService.LerConfigAsync("NomeFantasia") is { Length: > 0 } loja ? loja : "PDV";
+            var sessao = CaixaService.GetSessaoAtual();
+            if (sessao != null)
+            {
+                TxtOperador.Text = $"Operador: {sessao.NomeUsuario}";
+                TxtSessao.Text = $"Caixa {sessao.Id} · aberto em {sessao.DataAbertura:dd/MM/yyyy HH:mm}";
+            }
+
+            AtualizarCarrinho();
+        }
+
+        /// <summary>
+        /// Escurece a tela inteira enquanto um diálogo modal está aberto sobre ela.
+        /// </summary>
+        public void ToggleBackdrop(bool show)
+        {
+            ModalBackdrop.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Relê as configurações de aparência (ModoTela e LogoPath) e aplica na hora; chamado
+        /// também depois que as configurações são salvas.
+        /// </summary>
+        public async Task RecarregarConfiguracoesVisuaisAsync()
+        {
+            string modoTela = await _dbService.LerConfigAsync("ModoTela") ?? "Cheia";
+            if (modoTela == "Janela")
+            {
+                WindowStyle = WindowStyle.SingleBorderWindow;
+                WindowState = WindowState.Normal;
+            }
+            else
+            {
+                // Sai do maximizado antes de tirar a borda, para a janela cobrir a tela toda.
+                WindowState = WindowState.Normal;
+                WindowStyle = WindowStyle.None;
+                WindowState = WindowState.Maximized;
+            }
+
+            string? logoPath = await _dbService.LerConfigAsync("LogoPath");
+            if (!string.IsNullOrEmpty(logoPath) && File.Exists(logoPath))
+            {
+                // OnLoad lê o arquivo inteiro agora, sem deixá-lo preso enquanto a tela estiver aberta.
+                var logo = new BitmapImage();
+                logo.BeginInit();
+                logo.CacheOption = BitmapCacheOption.OnLoad;
+                logo.UriSource = new Uri(logoPath);
+                logo.EndInit();
+                ImgLogo.Source = logo;
+                ImgLogo.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                ImgLogo.Source = null;
+                ImgLogo.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>
+        /// Traz de volta ao carrinho uma venda pendente para ser refeita: os itens voltam com o
+        /// produto completo do cache, o estoque baixado por ela volta, e a venda antiga é excluída
+        /// para não ficar duplicada quando a nova for finalizada.
+        /// </summary>
+        public async Task RecarregarVendaParaEdicaoAsync(VendaService.VendaPendente venda)
+        {
+            _itensVenda.Clear();
+
+            foreach (var item in venda.Itens)
+            {
+                // O item lido do banco traz só o Id e o código de barras do produto.
+                var produto = _produtoService.BuscarPorIdApi(item.Produto.Id ?? string.Empty)
+                              ?? _produtoService.BuscarPorCodigo(item.Produto.CodigoBarras ?? string.Empty)
+                              ?? item.Produto;
+
+                _itensVenda.Add(new ItemVenda
+                {
+                    Descricao = item.Descricao,
+                    Quantidade = item.Quantidade,
+                    ValorUnitario = item.ValorUnitario,
+                    Produto = produto
+                });
+
+                _produtoService.IncrementarEstoque(CodigoDoProduto(produto), item.Quantidade);
+            }
+
+            _cpfNota = venda.CpfNota;
+            _tipoDesconto = venda.TipoDesconto ?? string.Empty;
+            _valorDesconto = venda.ValorDesconto;
+
+            await _vendaService.ExcluirVendaAsync(venda.IdVendaLocal);
+
+            AtualizarCarrinho();
+            NotificationService.ShowInfo($"Venda {venda.IdVendaLocal} carregada para ser refeita.", this);
+        }
+
+        /// <summary>
+        /// Código com que o estoque do produto é baixado e devolvido: o código de barras, ou o Id
+        /// quando o produto não tem código.
+        /// </summary>
+        private static string CodigoDoProduto(Produto produto)
+            => string.IsNullOrWhiteSpace(produto.CodigoBarras) ? produto.Id ?? string.Empty : produto.CodigoBarras;
+
+        private void AtualizarCarrinho()
+        {
+            ItensDataGrid.Items.Refresh();
+            TxtQtdItens.Text = _itensVenda.Count.ToString();
+            TxtTotal.Text = _itensVenda.Sum(i => i.SubTotal).ToString("C", Brasil);
+
+            if (_itensVenda.Count > 0)
+                ItensDataGrid.ScrollIntoView(_itensVenda[^1]);
+        }
+    }
+}
