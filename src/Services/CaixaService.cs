@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using PDV_Galdelia.Models;
+using PDV_Galdelia.Models.DTOs;
 using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.Data;
 
@@ -149,6 +152,27 @@ namespace PDV_Galdelia.Services.Business
 
             // For example, 200 opening + 150 net cash - 50 withdrawals = 300.
             return _sessaoAtual.ValorAbertura + dinheiroLiquido - totalSangrias;
+        }
+
+        /// <summary>
+        /// Saldo do caixa pelos pagamentos gravados em cada venda (PagamentosJson): abertura +
+        /// pagamentos da sessão − sangrias da sessão. No modo gaveta só o dinheiro (forma "01")
+        /// conta; fora dele, todas as formas. Retorna 0 sem caixa aberto.
+        /// </summary>
+        public async Task<decimal> ObterSaldoCaixaAtualAsync(bool usarLogicaGaveta)
+        {
+            var sessao = _sessaoAtual;
+            if (sessao == null) return 0;
+
+            var vendas = await new VendaService().GetVendasSessaoFechamentoCaixaAsync(sessao.Id);
+            decimal pagamentos = vendas
+                .SelectMany(v => JsonSerializer.Deserialize<List<ItemVendaPagamento>>(v.PagamentosJson) ?? new List<ItemVendaPagamento>())
+                .Where(p => !usarLogicaGaveta || p.FormaPagamento == "01")
+                .Sum(p => p.Valor);
+
+            var sangrias = await new SangriaService().ObterSangriasDaSessaoAsync(sessao.Id);
+
+            return sessao.ValorAbertura + pagamentos - sangrias.Sum(s => s.Valor);
         }
 
         public async Task<List<SessaoCaixa>> ObterFechamentosNaoSincronizadosAsync()

@@ -5,12 +5,10 @@ using System.Drawing.Printing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using QRCoder;
 using PdfiumViewer;
 using PDV_Galdelia.Models.DTOs;
 using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.Data;
-using PDV_Galdelia.Services.Layouts;
 
 namespace PDV_Galdelia.Services.Hardware
 {
@@ -222,6 +220,17 @@ namespace PDV_Galdelia.Services.Hardware
                     Marshal.FreeCoTaskMem(pUnmanagedBytes);
                 }
                 return bSuccess;
+            }
+
+            /// <summary>
+            /// Envia texto cru (com comandos ESC/POS embutidos) como um único documento RAW. O
+            /// texto vira bytes na página de código 850 das impressoras térmicas, que mantém os
+            /// acentos em um byte e os bytes de controle como estão.
+            /// </summary>
+            public static bool SendStringToPrinter(string szPrinterName, string szString)
+            {
+                var codePage850 = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(850)!;
+                return SendBytesToPrinter(szPrinterName, codePage850.GetBytes(szString));
             }
 
             /// <summary>

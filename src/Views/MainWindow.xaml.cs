@@ -55,6 +55,34 @@ namespace PDV_Galdelia.Views
             AtualizarCarrinho();
         }
 
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            switch (e.Key)
+            {
+                case Key.F6:
+                    e.Handled = true;
+                    AbrirJanelaModal(new FecharCaixaWindow());
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Abre uma tela por cima da venda, com o fundo escurecido enquanto ela estiver aberta.
+        /// </summary>
+        private bool? AbrirJanelaModal(Window janela)
+        {
+            janela.Owner = this;
+            ToggleBackdrop(true);
+            try
+            {
+                return janela.ShowDialog();
+            }
+            finally
+            {
+                ToggleBackdrop(false);
+            }
+        }
+
         /// <summary>
         /// Escurece a tela inteira enquanto um diálogo modal está aberto sobre ela.
         /// </summary>

@@ -153,8 +153,8 @@ namespace PDV_Galdelia.Services.API
             var sangrias = await _sangriaService.ObterSangriasDaSessaoAsync(sessaoId);
 
             // Sent in Id order so the service receives withdrawals in the order they were
-            // recorded.
-            foreach (var sangria in sangrias.OrderBy(s => s.Id))
+            // recorded. Those already accepted are skipped, or each run would send them again.
+            foreach (var sangria in sangrias.Where(s => !s.Sincronizada).OrderBy(s => s.Id))
             {
                 bool sucesso = await EnviarSangriaUnica(sangria, rpo, "0", sangria.Descricao ?? string.Empty);
 
