@@ -128,6 +128,66 @@ namespace PDV_Galdelia.Services.Data
                 );";
                     command.ExecuteNonQuery();
 
+                    // --- ComandaLAN: o que os tablets dos garçons recebem ---
+
+                    command.CommandText = @"
+                CREATE TABLE IF NOT EXISTS Cardapios (
+                    Id INTEGER PRIMARY KEY AUTOINCREMENT, Nome TEXT NOT NULL,
+                    Ativo INTEGER NOT NULL DEFAULT 1, Posicao INTEGER NOT NULL DEFAULT 0
+                );";
+                    command.ExecuteNonQuery();
+
+                    // SetorId: NULL = setor padrão da casa, 0 = não imprime, >0 = Setores.Id.
+                    command.CommandText = @"
+                CREATE TABLE IF NOT EXISTS CardapioSessoes (
+                    Id INTEGER PRIMARY KEY AUTOINCREMENT, CardapioId INTEGER NOT NULL,
+                    Nome TEXT NOT NULL, Icone TEXT NULL, SetorId INTEGER NULL,
+                    Ativo INTEGER NOT NULL DEFAULT 1, Posicao INTEGER NOT NULL DEFAULT 0,
+                    FOREIGN KEY (CardapioId) REFERENCES Cardapios(Id)
+                );";
+                    command.ExecuteNonQuery();
+
+                    // Uma linha por produto. Sem chave estrangeira para Produtos: a carga do ERP
+                    // apaga e regrava Produtos, e o item precisa sobreviver para o produto voltar
+                    // na mesma sessão. SetorIdOverride: NULL = herda da sessão, 0 = não imprime.
+                    command.CommandText = @"
+                CREATE TABLE IF NOT EXISTS CardapioItens (
+                    ProdutoId TEXT PRIMARY KEY NOT NULL, SessaoId INTEGER NOT NULL,
+                    Posicao INTEGER NOT NULL DEFAULT 0, Disponivel INTEGER NOT NULL DEFAULT 1,
+                    Favorito INTEGER NOT NULL DEFAULT 0, SetorIdOverride INTEGER NULL,
+                    FOREIGN KEY (SessaoId) REFERENCES CardapioSessoes(Id)
+                );";
+                    command.ExecuteNonQuery();
+
+                    command.CommandText = @"
+                CREATE TABLE IF NOT EXISTS Setores (
+                    Id INTEGER PRIMARY KEY AUTOINCREMENT, Nome TEXT NOT NULL,
+                    Impressora TEXT NULL, Ativo INTEGER NOT NULL DEFAULT 1
+                );";
+                    command.ExecuteNonQuery();
+
+                    command.CommandText = @"
+                CREATE TABLE IF NOT EXISTS Mesas (
+                    Id INTEGER PRIMARY KEY AUTOINCREMENT, Numero TEXT NOT NULL UNIQUE,
+                    NomeOpcional TEXT NULL, Ativa INTEGER NOT NULL DEFAULT 1
+                );";
+                    command.ExecuteNonQuery();
+
+                    // Aberta e Fechada (conta fechada, esperando cobrança) prendem a mesa;
+                    // Faturada (virou venda) e Descartada (encerrada sem cobrança, com motivo)
+                    // são o histórico dela.
+                    command.CommandText = @"
+                CREATE TABLE IF NOT EXISTS Comandas (
+                    Id INTEGER PRIMARY KEY AUTOINCREMENT, MesaId INTEGER NOT NULL,
+                    Situacao TEXT NOT NULL DEFAULT 'Aberta'
+                        CHECK (Situacao IN ('Aberta', 'Fechada', 'Faturada', 'Descartada')),
+                    DataAbertura TEXT NOT NULL, DataFechamento TEXT NULL,
+                    VendaId INTEGER NULL, Motivo TEXT NULL,
+                    FOREIGN KEY (MesaId) REFERENCES Mesas(Id),
+                    FOREIGN KEY (VendaId) REFERENCES Vendas(Id)
+                );";
+                    command.ExecuteNonQuery();
+
                 }
             }
             finally

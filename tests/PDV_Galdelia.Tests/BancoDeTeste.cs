@@ -1,3 +1,4 @@
+using Dapper;
 using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.Business;
 using PDV_Galdelia.Services.Data;
@@ -22,8 +23,16 @@ public abstract class BancoDeTeste
 
         using var conn = Db.CreateConnection();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = "DELETE FROM ItensVenda; DELETE FROM Vendas; DELETE FROM Sangrias; DELETE FROM SessaoCaixa; DELETE FROM Produtos; DELETE FROM Configuracoes;";
+        cmd.CommandText = "DELETE FROM Comandas; DELETE FROM Mesas; DELETE FROM CardapioItens; DELETE FROM CardapioSessoes; DELETE FROM Cardapios; DELETE FROM Setores; "
+            + "DELETE FROM ItensVenda; DELETE FROM Vendas; DELETE FROM Sangrias; DELETE FROM SessaoCaixa; DELETE FROM Produtos; DELETE FROM Configuracoes;";
         cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>Linhas que nenhum serviço grava (setores, comandas) ou que um teste apaga à mão.</summary>
+    protected void Sql(string sql, object? param = null)
+    {
+        using var conn = Db.CreateConnection();
+        conn.Execute(sql, param);
     }
 
     protected static Task<SessaoCaixa> AbrirCaixaAsync(decimal valorAbertura) =>
