@@ -104,7 +104,7 @@ namespace PDV_Galdelia.Services.API
 
                 if (!resultadoImpressao.Sucesso)
                 {
-                    NotificationService.ShowWarning($"Venda sincronizada, mas houve um problema na impressão.\nMotivo: {resultadoImpressao.Mensagem}");
+                    NotificationService.ShowWarning($"Venda sincronizada, mas houve um problema na impressão.\nMotivo: {resultadoImpressao.Erro}");
                 }
             }
             catch (Exception)

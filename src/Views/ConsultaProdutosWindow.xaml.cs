@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.ComponentModel;
+using ConsultaProdutosViewModel = PDV_Galdelia.Models.ViewModels.ConsultaProdutosViewModel;
 
 namespace PDV_Galdelia.Views
 {

@@ -7,7 +7,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using PDV_Galdelia.Models.DTOs;
 using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.API;
 using PDV_Galdelia.Services.Business;
 using PDV_Galdelia.Services.Data;
 using PDV_Galdelia.Services.UI;
@@ -55,14 +57,116 @@ namespace PDV_Galdelia.Views
             AtualizarCarrinho();
         }
 
-        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        private async void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             switch (e.Key)
             {
+                case Key.F2:
+                    e.Handled = true;
+                    await ConsultarProdutoAsync(TipoOperacao.Adicionar);
+                    break;
+                case Key.F3:
+                    e.Handled = true;
+                    await ConsultarProdutoAsync(TipoOperacao.Remover);
+                    break;
+                case Key.F4:
+                    e.Handled = true;
+                    await FinalizarVendaAsync();
+                    break;
                 case Key.F6:
                     e.Handled = true;
                     AbrirJanelaModal(new FecharCaixaWindow());
                     break;
+            }
+        }
+
+        /// <summary>
+        /// F2 e F3: abre a consulta de produtos e põe no carrinho (ou tira dele) uma unidade do
+        /// produto escolhido.
+        /// </summary>
+        private async Task ConsultarProdutoAsync(TipoOperacao operacao)
+        {
+            string idUsuario = await _dbService.LerConfigAsync("IdUsuarioLocal") ?? "0";
+            var consulta = new ConsultaProdutosWindow(_produtoService, _vendaService, _itensVenda, string.Empty, operacao, idUsuario);
+            if (AbrirJanelaModal(consulta) != true || consulta.ProdutoSelecionado is not Produto produto)
+                return;
+
+            var item = _itensVenda.FirstOrDefault(i => i.Produto.Id == produto.Id);
+            if (operacao == TipoOperacao.Adicionar)
+            {
+                if (item != null)
+                    item.Quantidade += 1;
+                else
+                    _itensVenda.Add(new ItemVenda { Descricao = produto.Descricao, Quantidade = 1, ValorUnitario = produto.Preco, Produto = produto });
+            }
+            else if (item == null)
+            {
+                NotificationService.ShowWarning($"{produto.Descricao} não está nesta venda.", this);
+                return;
+            }
+            else if (item.Quantidade > 1)
+            {
+                item.Quantidade -= 1;
+            }
+            else
+            {
+                _itensVenda.Remove(item);
+            }
+
+            AtualizarCarrinho();
+        }
+
+        /// <summary>
+        /// F4: forma de pagamento e tipo de emissão, grava a venda no caixa aberto e baixa o
+        /// estoque. A fiscal (F) segue para a retaguarda, que devolve a NFC-e para imprimir; aceita,
+        /// a venda sai das pendentes. Se o envio falhar, ela fica pendente para reenvio.
+        /// </summary>
+        private async Task FinalizarVendaAsync()
+        {
+            if (_itensVenda.Count == 0)
+            {
+                NotificationService.ShowWarning("Adicione ao menos um produto antes de finalizar a venda.", this);
+                return;
+            }
+
+            decimal totalAPagar = _itensVenda.Sum(i => i.SubTotal) - _valorDesconto;
+            string tipoEmissaoPadrao = await _dbService.LerConfigAsync("TipoEmissaoPadrao") ?? "Perguntar";
+            var pagamento = new PagamentoWindow(totalAPagar, tipoEmissaoPadrao);
+            if (AbrirJanelaModal(pagamento) != true) return;
+
+            var pagamentos = new List<ItemVendaPagamento> { new ItemVendaPagamento { FormaPagamento = pagamento.FormaPagamento, Valor = totalAPagar } };
+            long idVenda;
+            try
+            {
+                idVenda = await _vendaService.SalvarVendaAsync(_itensVenda, pagamento.FormaPagamento, _cpfNota, pagamento.TipoEmissao, _tipoDesconto, _valorDesconto, pagamentos);
+            }
+            catch (Exception ex)
+            {
+                NotificationService.ShowError("Não foi possível gravar a venda: " + ex.Message, this);
+                return;
+            }
+
+            foreach (var item in _itensVenda)
+            {
+                _produtoService.DecrementarEstoque(CodigoDoProduto(item.Produto), item.Quantidade);
+            }
+
+            _itensVenda.Clear();
+            _cpfNota = string.Empty;
+            _tipoDesconto = string.Empty;
+            _valorDesconto = 0;
+            AtualizarCarrinho();
+
+            if (pagamento.TipoEmissao == "F")
+            {
+                string rpo = await _dbService.LerConfigAsync("RPO") ?? string.Empty;
+                string idUsuario = await _dbService.LerConfigAsync("IdUsuarioLocal") ?? "0";
+                // Lida de volta do banco, a venda enviada é exatamente a que ficou gravada.
+                var venda = (await _vendaService.GetVendasPendentesAsync()).First(v => v.IdVendaLocal == idVenda);
+
+                var (sucesso, _) = await EnviaVendaService.EnviarVendaAsync(venda.ParaEnvio(rpo, idUsuario), true);
+                if (sucesso)
+                    await _vendaService.MarcarVendaComoSincronizadaAsync(idVenda);
             }
         }
 
