@@ -9,6 +9,10 @@ using PDV_Galdelia.Models.DTOs;
 using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.Business;
 using PDV_Galdelia.Services.Data;
+using ItemVendaInformacoes = PDV_Galdelia.Models.DTOs.ItemVendaInformacoes;
+using ItemVendaResposta = PDV_Galdelia.Models.DTOs.ItemVendaResposta;
+using RequisicaoAbertura = PDV_Galdelia.Models.DTOs.RequisicaoAbertura;
+using RequisicaoFechamento = PDV_Galdelia.Models.DTOs.RequisicaoFechamento;
 
 namespace PDV_Galdelia.Services.API
 {
@@ -97,6 +101,9 @@ namespace PDV_Galdelia.Services.API
             if (res?.Erro == null)
             {
                 await _caixaService.MarcarAberturaComoSincronizadaAsync(sessao.Id);
+                // A sessão aberta é a mesma instância da memória: sem isto a próxima rodada
+                // enviaria a abertura de novo.
+                sessao.AberturaSincronizada = true;
                 return true;
             }
             return false;

@@ -13,7 +13,7 @@ namespace PDV_Galdelia.Services.API
     /// <summary>
     /// Each instance owns its own HttpClient with the Token header set once in the constructor.
     /// </summary>
-    public class EnviaFechamentoCaixaService
+    public class FechamentoApiService
     {
         // Endpoint do novo webservice para CAIXA
         private const string ApiUrl = "https://api.pdv.example/endpoint_pdv/fechar_caixa.php";
@@ -28,7 +28,7 @@ namespace PDV_Galdelia.Services.API
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
         };
 
-        public EnviaFechamentoCaixaService()
+        public FechamentoApiService()
         {
             _client.DefaultRequestHeaders.Add("Token", ApiToken);
         }
