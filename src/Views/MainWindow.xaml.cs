@@ -73,6 +73,10 @@ namespace PDV_Galdelia.Views
                     e.Handled = true;
                     await FinalizarVendaAsync();
                     break;
+                case Key.F5:
+                    e.Handled = true;
+                    await SincronizarPendenciasAsync();
+                    break;
                 case Key.F6:
                     e.Handled = true;
                     AbrirJanelaModal(new FecharCaixaWindow());
@@ -167,6 +171,27 @@ namespace PDV_Galdelia.Views
                 var (sucesso, _) = await EnviaVendaService.EnviarVendaAsync(venda.ParaEnvio(rpo, idUsuario), true);
                 if (sucesso)
                     await _vendaService.MarcarVendaComoSincronizadaAsync(idVenda);
+            }
+        }
+
+        /// <summary>
+        /// F5: envia à retaguarda o que ficou pendente (aberturas, vendas, sangrias e
+        /// fechamentos), mostrando o andamento no rodapé.
+        /// </summary>
+        private async Task SincronizarPendenciasAsync()
+        {
+            TxtStatus.Text = "Sincronizando pendências...";
+            try
+            {
+                await new SincronizacaoService().SincronizarPendenciasAsync(status => Dispatcher.Invoke(() => TxtStatus.Text = status));
+                int pendentes = (await _vendaService.GetVendasPendentesAsync()).Count;
+                TxtStatus.Text = pendentes == 0
+                    ? $"Sincronizado às {DateTime.Now:HH:mm}."
+                    : $"{pendentes} venda(s) ainda pendente(s) · {DateTime.Now:HH:mm}";
+            }
+            catch (Exception ex)
+            {
+                TxtStatus.Text = "Falha na sincronização: " + ex.Message;
             }
         }
 
