@@ -238,7 +238,7 @@ namespace PDV_Galdelia.Services.Business
             await System.Threading.Tasks.Task.Delay(3000);
         }
 
-        private string Centralizar(string texto, int largura = 48)
+        internal static string Centralizar(string texto, int largura = 48)
         {
             if (texto.Length >= largura) return texto;
             // Pads on the left only. "FECHAMENTO DE CAIXA" has 19 characters, so (48 - 19) / 2 =
@@ -247,7 +247,7 @@ namespace PDV_Galdelia.Services.Business
             return new string(' ', espacos) + texto;
         }
 
-        private string FormatarLinhaValores(string label, decimal valor, int largura = 48)
+        internal static string FormatarLinhaValores(string label, decimal valor, int largura = 48)
         {
             string valorStr = valor.ToString("C", new System.Globalization.CultureInfo("pt-BR"));
             // Dots fill the gap up to the width. "(+) TOTAL VENDAS:" (17) and "R$ 350,00" (9)

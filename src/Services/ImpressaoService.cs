@@ -16,7 +16,7 @@ namespace PDV_Galdelia.Services.Hardware
     /// Prints receipts as rendered PDF pages through the Windows spooler, then sends raw ESC/POS
     /// byte commands to the same queue for cutting, paper feed and drawer opening.
     /// </summary>
-    public static class ImpressaoService
+    public static partial class ImpressaoService
     {
         // --- COMANDOS RAW (Texto Puro OEM) ---
         private static readonly byte[] CMD_CORTE_TOTAL = { 0x1D, 0x56, 0x42, 0x00 }; // GS V B 0
@@ -107,23 +107,7 @@ namespace PDV_Galdelia.Services.Hardware
                     }
                 });
 
-                // A short pause so the spooled GDI job reaches the printer before the raw cut or
-                // feed job, which is queued separately.
-                await Task.Delay(250);
-
-                // The setting must be the text "True" in any casing; a missing or different value
-                // means feed instead of cut.
-                bool cortar = string.Equals(await dbService.LerConfigAsync("ImpressoraCortarPapel"), "True", StringComparison.OrdinalIgnoreCase);
-                if (cortar)
-                    await EnviarComandoRawAsync(nomeImpressora, CMD_CORTE_TOTAL);
-                else
-                    await EnviarComandoRawAsync(nomeImpressora, CMD_AVANCO_PADRAO);
-
-                // The drawer opens only after the receipt is cut or fed, so the order of these raw
-                // jobs matters.
-                bool gaveta = string.Equals(await dbService.LerConfigAsync("ImpressoraAbrirGaveta"), "True", StringComparison.OrdinalIgnoreCase);
-                if (gaveta)
-                    await EnviarComandoRawAsync(nomeImpressora, CMD_ABRIR_GAVETA);
+                await EnviarCorteEGavetaAsync(nomeImpressora);
 
                 return (true, string.Empty);
             }
@@ -133,6 +117,33 @@ namespace PDV_Galdelia.Services.Hardware
                 // commands are then skipped.
                 return (false, ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Fim de um cupom na térmica, depois do documento impresso: corte ou avanço, conforme a
+        /// configuração, e então a gaveta, se estiver ligada.
+        /// </summary>
+        public static async Task EnviarCorteEGavetaAsync(string nomeImpressora)
+        {
+            var dbService = DatabaseService.Instance;
+
+            // A short pause so the spooled GDI job reaches the printer before the raw cut or
+            // feed job, which is queued separately.
+            await Task.Delay(250);
+
+            // The setting must be the text "True" in any casing; a missing or different value
+            // means feed instead of cut.
+            bool cortar = string.Equals(await dbService.LerConfigAsync("ImpressoraCortarPapel"), "True", StringComparison.OrdinalIgnoreCase);
+            if (cortar)
+                await EnviarComandoRawAsync(nomeImpressora, CMD_CORTE_TOTAL);
+            else
+                await EnviarComandoRawAsync(nomeImpressora, CMD_AVANCO_PADRAO);
+
+            // The drawer opens only after the receipt is cut or fed, so the order of these raw
+            // jobs matters.
+            bool gaveta = string.Equals(await dbService.LerConfigAsync("ImpressoraAbrirGaveta"), "True", StringComparison.OrdinalIgnoreCase);
+            if (gaveta)
+                await EnviarComandoRawAsync(nomeImpressora, CMD_ABRIR_GAVETA);
         }
 
         /// <summary>

@@ -35,7 +35,8 @@ public partial class LeitorBalancaService
 
     /// <summary>
     /// Opens the port for one reading and closes it in the finally block, even on timeout or parse
-    /// error. The port name, baud rate, protocol and timeout come from config.
+    /// error. The port name, baud rate, parity, data and stop bits, protocol and timeout come from
+    /// config.
     /// </summary>
     public async Task<decimal> LerPesoAsync(ConfigBalanca config)
     {
@@ -45,9 +46,9 @@ public partial class LeitorBalancaService
             serialPort = new SerialPort(
                 config.PortaCOM,
                 config.BaudRate,
-                Parity.None,
-                8,
-                StopBits.One)
+                config.Paridade,
+                config.DataBits,
+                config.StopBits)
             {
                 ReadTimeout = config.TimeoutMs,
                 WriteTimeout = config.TimeoutMs,
@@ -97,6 +98,24 @@ public partial class LeitorBalancaService
                 serialPort.Close();
             serialPort?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Uma tentativa da varredura de auto-detecção: lê o peso com a paridade e os bits de dados
+    /// dados, e um timeout curto (500 ms) para a varredura andar rápido. Lança exceção na falha,
+    /// como LerPesoAsync.
+    /// </summary>
+    public Task<decimal> TestarConexaoAvancadaAsync(string porta, int baudRate, Parity paridade, int dataBits, string protocolo)
+    {
+        return LerPesoAsync(new ConfigBalanca
+        {
+            PortaCOM = porta,
+            BaudRate = baudRate,
+            Paridade = paridade,
+            DataBits = dataBits,
+            Protocolo = protocolo,
+            TimeoutMs = 500
+        });
     }
 
     /// <summary>

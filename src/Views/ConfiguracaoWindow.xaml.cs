@@ -125,7 +125,8 @@ namespace PDV_Galdelia.Views
                                            "PermitirVendaEstoqueZero", "MostrarControleEstoqueTurno", "MargemTopoImpressao",
                                            "LarguraPapelImpressao", "TipoPapelImpressora", "ImpressoraLinhasAvanco",
                                            "ModoTela", "LogoPath", "TipoEmissaoPadrao",
-                                           "ImprimirRelatorioFechamento", "ModoCalculoCaixa", "TipoRelatorioFechamento", "LembrarLogin", "PularAberturaCaixa", "PularFechamentoCaixa" };
+                                           "ImprimirRelatorioFechamento", "ModoCalculoCaixa", "TipoRelatorioFechamento", "LembrarLogin", "PularAberturaCaixa", "PularFechamentoCaixa",
+                                           "MargemEsquerdaImpressao", "IdUsuarioLocal" };
 
                 foreach (var chave in chavesConfig)
                 {
@@ -323,6 +324,9 @@ namespace PDV_Galdelia.Views
             // A stored value of 0, a missing value or an unparsable one all fall back to 30. A top
             // margin of zero therefore cannot be restored from storage.
             if (SliderMargemTopo != null) SliderMargemTopo.Value = margemTopo > 0 ? margemTopo : 30;
+
+            double.TryParse(ObterConfig("MargemEsquerdaImpressao"), out double margemEsquerda);
+            SliderMargemPreview.Value = margemEsquerda;
 
             double.TryParse(ObterConfig("LarguraPapelImpressao"), out double largura);
             // The same rule applies here: anything not above zero becomes 345.

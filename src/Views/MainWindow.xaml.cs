@@ -12,6 +12,7 @@ using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.API;
 using PDV_Galdelia.Services.Business;
 using PDV_Galdelia.Services.Data;
+using PDV_Galdelia.Services.Hardware;
 using PDV_Galdelia.Services.UI;
 
 namespace PDV_Galdelia.Views
@@ -81,6 +82,10 @@ namespace PDV_Galdelia.Views
                     e.Handled = true;
                     AbrirJanelaModal(new FecharCaixaWindow());
                     break;
+                case Key.F12:
+                    e.Handled = true;
+                    AbrirJanelaModal(new ConfiguracaoWindow(new ItemVendaPagamento(), new DialogService(), _dbService, new ConfigBalancaService(), _vendaService));
+                    break;
             }
         }
 
@@ -123,7 +128,8 @@ namespace PDV_Galdelia.Views
         /// <summary>
         /// F4: forma de pagamento e tipo de emissão, grava a venda no caixa aberto e baixa o
         /// estoque. A fiscal (F) segue para a retaguarda, que devolve a NFC-e para imprimir; aceita,
-        /// a venda sai das pendentes. Se o envio falhar, ela fica pendente para reenvio.
+        /// a venda sai das pendentes. Se o envio falhar, ela fica pendente para reenvio. A
+        /// gerencial (G) imprime o cupom pelo roteador de impressão.
         /// </summary>
         private async Task FinalizarVendaAsync()
         {
@@ -155,6 +161,8 @@ namespace PDV_Galdelia.Views
                 _produtoService.DecrementarEstoque(CodigoDoProduto(item.Produto), item.Quantidade);
             }
 
+            var itensVendidos = _itensVenda.ToList();
+            var cupom = new Venda { Id = idVenda, DataVenda = DateTime.Now, ValorTotal = itensVendidos.Sum(i => i.SubTotal), ValorTotalDesconto = _valorDesconto, CpfNota = _cpfNota };
             _itensVenda.Clear();
             _cpfNota = string.Empty;
             _tipoDesconto = string.Empty;
@@ -171,6 +179,12 @@ namespace PDV_Galdelia.Views
                 var (sucesso, _) = await EnviaVendaService.EnviarVendaAsync(venda.ParaEnvio(rpo, idUsuario), true);
                 if (sucesso)
                     await _vendaService.MarcarVendaComoSincronizadaAsync(idVenda);
+            }
+            else
+            {
+                var (impresso, erro) = await ImpressaoService.RoteadorDeImpressaoAsync(cupom, itensVendidos, pagamentos, "G");
+                if (!impresso)
+                    NotificationService.ShowWarning($"Venda gravada, mas o cupom não foi impresso.\nMotivo: {erro}", this);
             }
         }
 
