@@ -11,6 +11,7 @@ using PDV_Galdelia.Models.DTOs;
 using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.API;
 using PDV_Galdelia.Services.Business;
+using PDV_Galdelia.Services.ComandaLan;
 using PDV_Galdelia.Services.Data;
 using PDV_Galdelia.Services.Hardware;
 using PDV_Galdelia.Services.UI;
@@ -81,6 +82,10 @@ namespace PDV_Galdelia.Views
                 case Key.F6:
                     e.Handled = true;
                     AbrirJanelaModal(new FecharCaixaWindow());
+                    break;
+                case Key.F8:
+                    e.Handled = true;
+                    AbrirJanelaModal(new ConfigurarComandaWindow(new ComandaLanCardapioService(), new SetorService(), new ComandaLanMesaCadastroService()));
                     break;
                 case Key.F12:
                     e.Handled = true;
