@@ -1,8 +1,6 @@
 using PDV_Galdelia.Models.DTOs;
 using System;
 using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace PDV_Galdelia.Services.API
@@ -33,39 +31,8 @@ namespace PDV_Galdelia.Services.API
                 return new RespostaFechamentoApi { Erro = "RPO não configurado." };
             }
 
-            try
-            {
-                // Os nomes do JSON vêm dos atributos da requisição (rpo, usuario, senha, valor_abertura)
-                var content = new StringContent(JsonSerializer.Serialize(requisicao), Encoding.UTF8, "application/json");
-
-                var response = await _client.PostAsync(ApiUrl, content);
-                var conteudoResposta = await response.Content.ReadAsStringAsync();
-
-                if (!response.IsSuccessStatusCode)
-                {
-                    try
-                    {
-                        // A mensagem da retaguarda vale mais que o código HTTP
-                        var erroApiObj = JsonSerializer.Deserialize<RespostaFechamentoApi>(conteudoResposta);
-                        if (!string.IsNullOrEmpty(erroApiObj?.Erro))
-                        {
-                            return erroApiObj;
-                        }
-                    }
-                    catch (JsonException) { }
-
-                    return new RespostaFechamentoApi
-                    {
-                        Erro = $"A API retornou um erro de comunicação HTTP ({(int)response.StatusCode})."
-                    };
-                }
-
-                return JsonSerializer.Deserialize<RespostaFechamentoApi>(conteudoResposta);
-            }
-            catch (Exception ex)
-            {
-                return new RespostaFechamentoApi { Erro = $"Falha crítica de conexão: {ex.Message}" };
-            }
+            // Os nomes do JSON vêm dos atributos da requisição (rpo, usuario, senha, valor_abertura)
+            return await FechamentoApiService.PostarAsync(_client, ApiUrl, requisicao, null);
         }
     }
 }

@@ -47,14 +47,23 @@ namespace PDV_Galdelia.Services.API
                 return new RespostaFechamentoApi { Erro = "RPO não configurado." };
             }
 
+            // Serializa usando as Options para garantir o snake_case (ex: data_fechamento, login_id)
+            return await PostarAsync(_client, ApiUrl, requisicao, SnakeCaseOptions);
+        }
+
+        /// <summary>
+        /// O envio e a leitura da resposta, que a abertura do caixa (AberturaCaixaApiService)
+        /// também usa: toda falha volta como resposta com Erro, nunca como exceção.
+        /// </summary>
+        internal static async Task<RespostaFechamentoApi?> PostarAsync(HttpClient client, string url, object requisicao, JsonSerializerOptions? opcoes)
+        {
             try
             {
-                // Serializa usando as Options para garantir o snake_case (ex: data_fechamento, login_id)
-                var json = JsonSerializer.Serialize(requisicao, SnakeCaseOptions);
+                var json = JsonSerializer.Serialize(requisicao, requisicao.GetType(), opcoes);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 // Envia a requisição ao webservice
-                var response = await _client.PostAsync(ApiUrl, content);
+                var response = await client.PostAsync(url, content);
                 var conteudoResposta = await response.Content.ReadAsStringAsync();
 
                 // Tratamento de erros HTTP (400, 500, etc.)
