@@ -4,9 +4,6 @@ namespace PDV_Galdelia.Services.Business
     using PDV_Galdelia.Models.DTOs;
     using PDV_Galdelia.Models.Entities;
     using PDV_Galdelia.Services.Data;
-    using System.Text.Json;
-    using ItemVendaInformacoes = PDV_Galdelia.Models.DTOs.ItemVendaInformacoes;
-    using ItemVendaResposta = PDV_Galdelia.Models.DTOs.ItemVendaResposta;
     using System;
     using System.Collections.Generic; // Necessário para List<>
     using System.Linq; // Necessário para .Sum() e .ToList()
@@ -539,27 +536,6 @@ namespace PDV_Galdelia.Services.Business
             /// </summary>
             [Obsolete("Use PagamentosJson para obter os detalhes dos pagamentos.")]
             public string FormaPagamento { get; set; } = string.Empty;
-
-            /// <summary>
-            /// A venda no formato que a retaguarda importa: os itens pelo Id do produto (itens sem
-            /// produto no catálogo ficam de fora) e os pagamentos como foram gravados.
-            /// </summary>
-            public ItemVendaResposta ParaEnvio(string rpo, string idUsuario) => new ItemVendaResposta
-            {
-                Rpo = rpo,
-                IdVenda = IdVendaLocal.ToString(),
-                IdUsuario = idUsuario,
-                ValorTotalDesconto = ValorDesconto,
-                ValorTotal = Itens.Sum(i => i.SubTotal),
-                CpfNota = CpfNota,
-                TipoVenda = TipoVenda,
-                DataVenda = DataVenda.ToString("yyyy-MM-dd"),
-                Itens = Itens
-                    .Where(i => !string.IsNullOrEmpty(i.Produto?.Id))
-                    .Select(i => new ItemVendaInformacoes { IdProduto = i.Produto.Id!, Quantidade = i.Quantidade, ValorItem = i.ValorUnitario })
-                    .ToList(),
-                Financeiro = JsonSerializer.Deserialize<List<ItemVendaPagamento>>(PagamentosJson) ?? new List<ItemVendaPagamento>()
-            };
         }
     }
 }

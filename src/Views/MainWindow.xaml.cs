@@ -181,7 +181,7 @@ namespace PDV_Galdelia.Views
                 // Lida de volta do banco, a venda enviada é exatamente a que ficou gravada.
                 var venda = (await _vendaService.GetVendasPendentesAsync()).First(v => v.IdVendaLocal == idVenda);
 
-                var (sucesso, _) = await EnviaVendaService.EnviarVendaAsync(venda.ParaEnvio(rpo, idUsuario), true);
+                var (sucesso, _) = await EnviaVendaService.EnviarVendaAsync(SincronizacaoService.MontarEnvio(venda, rpo, idUsuario), true);
                 if (sucesso)
                     await _vendaService.MarcarVendaComoSincronizadaAsync(idVenda);
             }

@@ -66,7 +66,7 @@ namespace PDV_Galdelia.Views
             try
             {
                 string rpo = await DatabaseService.Instance.LerConfigAsync("RPO") ?? string.Empty;
-                var (sucesso, _) = await EnviaVendaService.EnviarVendaAsync(venda.ParaEnvio(rpo, _idUsuario), venda.TipoVenda == "F");
+                var (sucesso, _) = await EnviaVendaService.EnviarVendaAsync(SincronizacaoService.MontarEnvio(venda, rpo, _idUsuario), venda.TipoVenda == "F");
                 if (sucesso)
                 {
                     await _vendaService.MarcarVendaComoSincronizadaAsync(venda.IdVendaLocal);

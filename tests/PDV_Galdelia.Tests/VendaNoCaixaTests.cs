@@ -1,5 +1,6 @@
 using PDV_Galdelia.Models.DTOs;
 using PDV_Galdelia.Models.Entities;
+using PDV_Galdelia.Services.API;
 using PDV_Galdelia.Services.Business;
 using PDV_Galdelia.Services.Data;
 
@@ -51,7 +52,7 @@ public class VendaNoCaixaTests : BancoDeTeste
         var pendente = Assert.Single(await _vendas.GetVendasPendentesAsync());
         Assert.Equal(id, pendente.IdVendaLocal);
 
-        var envio = pendente.ParaEnvio("1001", "7");
+        var envio = SincronizacaoService.MontarEnvio(pendente, "1001", "7");
         Assert.Equal(("1001", id.ToString(), "7", "F", 25.50m), (envio.Rpo, envio.IdVenda, envio.IdUsuario, envio.TipoVenda, envio.ValorTotal));
         Assert.Equal(new[] { ("101", (decimal?)10m, (decimal?)0.75m), ("121", 1m, 18m) },
             envio.Itens.OrderBy(i => i.IdProduto).Select(i => (i.IdProduto, i.Quantidade, i.ValorItem)));

@@ -119,29 +119,7 @@ namespace PDV_Galdelia.Services.API
 
             foreach (var venda in vendas)
             {
-                var respostaItem = new ItemVendaResposta
-                {
-                    Rpo = rpo,
-                    IdVenda = venda.IdVendaLocal.ToString(),
-                    IdUsuario = idUsuario,
-                    ValorTotalDesconto = venda.ValorDesconto,
-                    ValorTotal = venda.Itens?.Sum(i => i.SubTotal) ?? 0,
-                    CpfNota = venda.CpfNota,
-                    TipoVenda = venda.TipoVenda,
-                    DataVenda = venda.DataVenda.ToString("yyyy-MM-dd"),
-
-                    Itens = (venda.Itens ?? new List<ItemVenda>())
-                        .Where(item => item.Produto?.Id != null)
-                        .Select(item => new ItemVendaInformacoes
-                        {
-                            IdProduto = item.Produto.Id,
-                            Quantidade = item.Quantidade,
-                            ValorItem = item.ValorUnitario
-                        })
-                        .ToList(),
-
-                    Financeiro = JsonSerializer.Deserialize<List<ItemVendaPagamento>>(venda.PagamentosJson) ?? new()
-                };
+                var respostaItem = MontarEnvio(venda, rpo, idUsuario);
 
                 var (Status, Corpo) = await VendaApiService.EnviarVendaAsync(respostaItem);
 
@@ -153,6 +131,37 @@ namespace PDV_Galdelia.Services.API
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// A venda local no formato que a retaguarda importa (importa_venda). Também é o que a tela
+        /// de venda e a de vendas pendentes enviam.
+        /// </summary>
+        public static ItemVendaResposta MontarEnvio(VendaService.VendaPendente venda, string rpo, string idUsuario)
+        {
+            return new ItemVendaResposta
+            {
+                Rpo = rpo,
+                IdVenda = venda.IdVendaLocal.ToString(),
+                IdUsuario = idUsuario,
+                ValorTotalDesconto = venda.ValorDesconto,
+                ValorTotal = venda.Itens?.Sum(i => i.SubTotal) ?? 0,
+                CpfNota = venda.CpfNota,
+                TipoVenda = venda.TipoVenda,
+                DataVenda = venda.DataVenda.ToString("yyyy-MM-dd"),
+
+                Itens = (venda.Itens ?? new List<ItemVenda>())
+                    .Where(item => item.Produto?.Id != null)
+                    .Select(item => new ItemVendaInformacoes
+                    {
+                        IdProduto = item.Produto.Id,
+                        Quantidade = item.Quantidade,
+                        ValorItem = item.ValorUnitario
+                    })
+                    .ToList(),
+
+                Financeiro = JsonSerializer.Deserialize<List<ItemVendaPagamento>>(venda.PagamentosJson) ?? new()
+            };
         }
 
         private async Task SincronizarSangriasDaSessao(int sessaoId, string rpo)
