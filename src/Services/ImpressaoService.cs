@@ -6,8 +6,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using PdfiumViewer;
-using PDV_Galdelia.Models.DTOs;
-using PDV_Galdelia.Models.Entities;
 using PDV_Galdelia.Services.Data;
 
 namespace PDV_Galdelia.Services.Hardware
