@@ -35,7 +35,9 @@ namespace PDV_Galdelia
                                       && !string.IsNullOrEmpty(await db.LerConfigAsync("SenhaHashLocal"));
 
                 decimal suprimento = 0;
-                if (!(lembrarLogin && temCredenciais))
+                // O suprimento só é pedido no login: ele é pulado quando não há o que pedir (caixa
+                // retomado ou abertura pulada).
+                if (!(lembrarLogin && temCredenciais && (CaixaService.GetSessaoAtual() != null || pularAbertura)))
                 {
                     var login = new LoginWindow();
                     if (login.ShowDialog() != true)

@@ -834,9 +834,10 @@ namespace PDV_Galdelia.Views
                 };
                 var pagamentosTeste = new List<ItemVendaPagamento> { new ItemVendaPagamento { FormaPagamento = "01", Valor = 12.00m } };
 
-                // Only the call that hands off the job is awaited. The success message means the
-                // job was queued, not that it was printed.
-                await ImpressaoService.RoteadorDeImpressaoAsync(vendaTeste, itensTeste, pagamentosTeste, tipo);
+                // The router returns once the job is queued: success means queued, not printed.
+                // A failure comes back in its result and is shown by the catch below.
+                var (sucesso, erro) = await ImpressaoService.RoteadorDeImpressaoAsync(vendaTeste, itensTeste, pagamentosTeste, tipo);
+                if (!sucesso) throw new InvalidOperationException(erro);
                 NotificationService.ShowSuccess("Comando enviado para o motor de impressão em background!", this);
             }
             catch (Exception ex)

@@ -308,9 +308,8 @@ namespace PDV_Galdelia.Views
             {
                 if (decimal.TryParse(textBox.Text.Replace('.', ','), out decimal valor))
                 {
-                    // N2 uses the current culture, and the save handler's dot-to-comma step
-                    // assumes the separator is a comma.
-                    textBox.Text = valor.ToString("N2");
+                    // F2: sem separador de milhar, para o clique em Salvar ler de volta o mesmo valor.
+                    textBox.Text = valor.ToString("F2");
                 }
                 else
                 {
