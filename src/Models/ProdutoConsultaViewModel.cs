@@ -38,10 +38,10 @@ namespace PDV_Galdelia.Models
 
             // Lógica para calcular o estoque disponível subtraindo o que está no carrinho
             decimal qtdNoCarrinho = itensDaVenda
-                .FirstOrDefault(i => i.Produto.Id == produto.Id)?.Quantidade
-                ?? 0;
+                .Where(i => i.Produto.Id == produto.Id)
+                .Sum(i => i.Quantidade);
 
-            // Only the first cart line for this product is subtracted; a product not in the cart
+            // Every cart line for this product is subtracted; a product not in the cart
             // subtracts 0. Example: stock 10, cart 3 gives 7. The result goes negative when the
             // cart holds more than the stock.
             this.EstoqueDisponivel = produtoOriginal.Estoque - qtdNoCarrinho;

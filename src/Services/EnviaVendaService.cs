@@ -79,8 +79,15 @@ namespace PDV_Galdelia.Services.API
                     return (true, null); // 🔥 Retorna sucesso
                 }
 
-                NotificationService.ShowSuccess("Venda sincronizada com sucesso, mas o cupom não foi gerado no momento.");
-                return (true, null);
+                if (respostaObj?.Resposta == "OK")
+                {
+                    NotificationService.ShowSuccess("Venda sincronizada com sucesso, mas o cupom não foi gerado no momento.");
+                    return (true, null);
+                }
+
+                // Sem "OK" e sem erro, a venda não foi aceita: fica para o reenvio.
+                NotificationService.ShowWarning($"Não foi possível sincronizar a venda agora.\nResposta do Servidor: {jsonDeResposta}\n\nA venda foi salva localmente e será enviada depois.");
+                return (false, $"Resposta inesperada: {jsonDeResposta}");
             }
             catch (Exception ex)
             {

@@ -151,6 +151,7 @@ public partial class LeitorBalancaService
                 "Micheletti" => ExtrairPesoComRegex(resposta, MichelettiRegex(), 1000m),
                 "Padrão 1 (STX/ETX)" => ParseStxEtx(resposta),
                 "Simples (Apenas Números)" => ExtrairPesoSimples(resposta),
+                "Padrão 2 (Peso Fixo 6 dígitos)" => ExtrairApenasNumeros(resposta, 1000m),
                 _ => throw new NotSupportedException($"O protocolo '{protocolo}' não é suportado.")
             };
         }

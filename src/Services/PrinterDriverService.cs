@@ -53,12 +53,13 @@ namespace PDV_Galdelia.Services.Hardware
                 // 1. Instalar o Driver (usando o arquivo .INF)
                 // Comando principal: /ia (instala driver) /m (modelo do driver) /f (arquivo INF)
                 string comandoInstalarDriver = $"/ia /m \"{NOME_EXATO_DRIVER}\" /f \"{CAMINHO_INF}\"";
-                // Process.Start does not wait for printui, so fixed sleeps give Windows time
-                // before the next step.
-                Process.Start("rundll32.exe", $"printui.dll,PrintUIEntry {comandoInstalarDriver}");
-
-                // Pausa para o Windows realizar a instalação do driver
-                System.Threading.Thread.Sleep(2000);
+                // Process.Start does not wait for printui: the driver install is awaited until the
+                // process exits, and a fixed sleep gives the printer time to appear.
+                using (var instalacaoDriver = Process.Start("rundll32.exe", $"printui.dll,PrintUIEntry {comandoInstalarDriver}"))
+                {
+                    // Espera o Windows terminar a instalação do driver
+                    instalacaoDriver?.WaitForExit();
+                }
 
                 // 2. Criar a Impressora Lógica (usando o driver que acabamos de instalar)
                 // Comando: /if (instala impressora) /b (nome da impressora) /r (porta) /m (driver)
@@ -66,7 +67,7 @@ namespace PDV_Galdelia.Services.Hardware
                 // Double quotes are removed from the name so it cannot break out of the quoted /b
                 // argument.
                 string comandoCriarImpressora = $"/if /b \"{nomeSeguro}\" /r \"{NOME_DA_PORTA}\" /m \"{NOME_EXATO_DRIVER}\"";
-                Process.Start("rundll32.exe", $"printui.dll,PrintUIEntry {comandoCriarImpressora}");
+                Process.Start("rundll32.exe", $"printui.dll,PrintUIEntry {comandoCriarImpressora}")?.Dispose();
 
                 // Pausa para a impressora aparecer no sistema
                 System.Threading.Thread.Sleep(5000);

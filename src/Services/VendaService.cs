@@ -43,7 +43,7 @@ namespace PDV_Galdelia.Services.Business
                 // the transaction discards the header too, so no sale is left without items.
                 using (var transaction = connection.BeginTransaction())
                 {
-                    var command = connection.CreateCommand();
+                    using var command = connection.CreateCommand();
                     command.Transaction = transaction;
 
                     // The whole payment list is stored as one JSON text column; readers fall back
@@ -173,11 +173,11 @@ namespace PDV_Galdelia.Services.Business
                     cmdItens.CommandText = $@"
                         SELECT iv.VendaId, iv.Descricao, iv.Quantidade, iv.ValorUnitario, p.IdApi, p.CodigoBarras
                         FROM ItensVenda iv
-                        LEFT JOIN Produtos p ON iv.Descricao = p.Descricao
+                        LEFT JOIN Produtos p ON p.IdApi = (SELECT MIN(IdApi) FROM Produtos WHERE Descricao = iv.Descricao)
                         WHERE iv.VendaId IN ({ids})";
 
-                    // If two products share a description, the LEFT JOIN yields one row per match,
-                    // and the item is added once for each row.
+                    // If two products share a description, only the one with the lowest IdApi is
+                    // joined, so each item yields a single row.
                     using var reader = await cmdItens.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
@@ -310,7 +310,7 @@ namespace PDV_Galdelia.Services.Business
                     cmdItens.CommandText = $@"
                         SELECT iv.VendaId, iv.Descricao, iv.Quantidade, iv.ValorUnitario, p.IdApi, p.CodigoBarras
                         FROM ItensVenda iv
-                        LEFT JOIN Produtos p ON iv.Descricao = p.Descricao
+                        LEFT JOIN Produtos p ON p.IdApi = (SELECT MIN(IdApi) FROM Produtos WHERE Descricao = iv.Descricao)
                         WHERE iv.VendaId IN ({ids})";
 
                     using var reader = await cmdItens.ExecuteReaderAsync();
@@ -399,7 +399,7 @@ namespace PDV_Galdelia.Services.Business
                     cmdItens.CommandText = $@"
                 SELECT iv.VendaId, iv.Descricao, iv.Quantidade, iv.ValorUnitario, p.IdApi, p.CodigoBarras
                 FROM ItensVenda iv
-                LEFT JOIN Produtos p ON iv.Descricao = p.Descricao
+                LEFT JOIN Produtos p ON p.IdApi = (SELECT MIN(IdApi) FROM Produtos WHERE Descricao = iv.Descricao)
                 WHERE iv.VendaId IN ({ids})";
 
                     using var reader = await cmdItens.ExecuteReaderAsync();

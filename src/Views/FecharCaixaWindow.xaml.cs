@@ -58,8 +58,9 @@ namespace PDV_Galdelia.Views
         {
             if (e.Key == Key.Enter)
             {
-                // Enter submits from any field, including the description box.
-                SalvarButton_Click(null, null);
+                // Enter submits from any field, including the description box, unless a save is
+                // already running (the buttons are disabled while it awaits).
+                if (SalvarButton.IsEnabled) SalvarButton_Click(null, null);
                 e.Handled = true;
             }
             else if (e.Key == Key.Escape)

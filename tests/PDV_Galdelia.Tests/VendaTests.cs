@@ -19,7 +19,12 @@ public class VendaTests : BancoDeTeste
     public async Task VendaSalvaFicaPendenteComItensEPagamentosAteSerSincronizada()
     {
         var sessao = await AbrirCaixaAsync(100m);
-        await new ProdutoService().UpsertPaginaProdutosLocalmenteAsync(new() { new Produto { Id = "P1", Descricao = "ARROZ 5KG", CodigoBarras = "789", Preco = 25.50m, Estoque = 10 } });
+        await new ProdutoService().UpsertPaginaProdutosLocalmenteAsync(new()
+        {
+            new Produto { Id = "P1", Descricao = "ARROZ 5KG", CodigoBarras = "789", Preco = 25.50m, Estoque = 10 },
+            // Mesma descrição: o item vendido continua sendo um só.
+            new Produto { Id = "P2", Descricao = "ARROZ 5KG", CodigoBarras = "790", Preco = 25.50m, Estoque = 10 }
+        });
         var pagamentos = new List<ItemVendaPagamento> { new() { FormaPagamento = "01", Valor = 30m }, new() { FormaPagamento = "03", Valor = 29m } };
 
         long id = await _vendas.SalvarVendaAsync(Itens(), "01", "123.456.789-00", "G", "R", 2m, pagamentos);
@@ -31,7 +36,7 @@ public class VendaTests : BancoDeTeste
         var lidos = JsonSerializer.Deserialize<List<ItemVendaPagamento>>(pendente.PagamentosJson)!;
         Assert.Equal(new[] { ("01", 30m), ("03", 29m) }, lidos.Select(p => (p.FormaPagamento, p.Valor)));
 
-        Assert.Single(await _vendas.GetVendasDaSessaoAsync(sessao.Id));
+        Assert.Equal(2, Assert.Single(await _vendas.GetVendasDaSessaoAsync(sessao.Id)).Itens.Count);
         await _vendas.MarcarVendaComoSincronizadaAsync(id);
         Assert.Empty(await _vendas.GetVendasPendentesAsync());
         Assert.Empty(await _vendas.GetVendasDaSessaoAsync(sessao.Id));

@@ -88,19 +88,23 @@ namespace PDV_Galdelia.Models.ViewModels
         private void IndexarProdutosNaMemoria()
         {
             _todosProdutosRaw = _produtoService.GetProdutos() ?? new List<Produto>();
-            _dictCodigoBarras.Clear();
-            _dictIds.Clear();
+            // Built apart and swapped in whole, so a search still running reads the old indexes.
+            var dictCodigoBarras = new Dictionary<string, Produto>(StringComparer.OrdinalIgnoreCase);
+            var dictIds = new Dictionary<string, Produto>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var p in _todosProdutosRaw)
             {
                 if (p.Id == null) continue;
 
-                if (!string.IsNullOrWhiteSpace(p.CodigoBarras) && !_dictCodigoBarras.ContainsKey(p.CodigoBarras))
-                    _dictCodigoBarras[p.CodigoBarras] = p;
+                if (!string.IsNullOrWhiteSpace(p.CodigoBarras) && !dictCodigoBarras.ContainsKey(p.CodigoBarras))
+                    dictCodigoBarras[p.CodigoBarras] = p;
 
-                if (!_dictIds.ContainsKey(p.Id))
-                    _dictIds[p.Id] = p;
+                if (!dictIds.ContainsKey(p.Id))
+                    dictIds[p.Id] = p;
             }
+
+            _dictCodigoBarras = dictCodigoBarras;
+            _dictIds = dictIds;
         }
 
         /// <summary>
@@ -164,7 +168,7 @@ namespace PDV_Galdelia.Models.ViewModels
 
                         if (!string.IsNullOrWhiteSpace(termo))
                         {
-                            string termoUpper = termo.ToUpper();
+                            string termoUpper = termo.Trim().ToUpper();
                             // Contains matching on description or barcode; a product with a null
                             // description would throw here.
                             query = query.Where(p =>
@@ -259,9 +263,9 @@ namespace PDV_Galdelia.Models.ViewModels
                 return;
             }
 
-            // Selection for adding is refused when nothing is left after what the cart already
-            // holds.
-            if (ProdutoVMSelecionado.EstoqueDisponivel <= 0) return;
+            // Unless selling at zero stock is allowed, selection for adding is refused when
+            // nothing is left after what the cart already holds.
+            if (!_podeExibirEstoqueZero && ProdutoVMSelecionado.EstoqueDisponivel <= 0) return;
 
             FecharRequisitado?.Invoke();
         }
@@ -294,8 +298,9 @@ namespace PDV_Galdelia.Models.ViewModels
                 await _produtoService.SincronizarProdutosModoUpsertAsync();
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show($"Não foi possível sincronizar os produtos.\nMotivo: {ex.Message}", "Erro", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
         }
