@@ -31,7 +31,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
     private int _cardapioId;
     private CardapioExibicao? _cardapioAtual;
     private List<SessaoExibicao> _sessoes = [];
-    private SessaoExibicao? _no;
+    private SessaoExibicao? _sessaoAtual;
     private List<ProdutoCardapioLinha> _linhas = [];
     private List<ProdutoCardapioLinha> _visiveis = [];
     private int _totalForaDoCardapio;
@@ -59,7 +59,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
         CmbCardapio.SelectionChanged += CmbCardapio_SelectionChanged;
         LstSessoes.SelectionChanged += LstSessoes_SelectionChanged;
-        // Skipped during a reload because CarregarNoAsync calls AplicarFiltro itself once the new
+        // Skipped during a reload because CarregarSessaoAsync calls AplicarFiltro itself once the new
         // rows are in place.
         TxtBusca.TextChanged += (_, _) => { if (!_carregando) AplicarFiltro(); };
         GridProdutos.SelectionChanged += (_, _) => AtualizarBarraLote();
@@ -126,8 +126,8 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
             // Fetched even when no cardápio exists, because the count decides whether the "create
             // with every product" shortcut appears.
-            var enderecados = await _cardapio.ListarSemSessaoAsync();
-            _totalForaDoCardapio = enderecados.Count;
+            var foraDoCardapio = await _cardapio.ListarSemSessaoAsync();
+            _totalForaDoCardapio = foraDoCardapio.Count;
 
             // With no cardápio, the service is not queried and the session list is simply empty.
             _sessoes = _cardapioId == 0 ? [] : await _cardapio.ListarSessoesAsync(_cardapioId);
@@ -140,12 +140,12 @@ public partial class CardapioPainel : UserControl, IPainelComanda
                 : null;
             escolha ??= _sessoes.FirstOrDefault();
             LstSessoes.SelectedItem = escolha;
-            _no = escolha;
+            _sessaoAtual = escolha;
 
             // Must run before AplicarEstado. The panels AplicarEstado shows depend on `_sessoes`,
             // while the grid and empty-session panel depend on the rows loaded here.
-            await CarregarNoAsync();
-            AplicarEstado(enderecados.Count);
+            await CarregarSessaoAsync();
+            AplicarEstado(foraDoCardapio.Count);
             await AtualizarOrfaosAsync();
         }
         finally
@@ -154,20 +154,20 @@ public partial class CardapioPainel : UserControl, IPainelComanda
         }
     }
 
-    private async Task CarregarNoAsync()
+    private async Task CarregarSessaoAsync()
     {
         // With no session selected, the grid is emptied rather than left showing the previous
         // session's rows.
-        _linhas = _no is { } n
+        _linhas = _sessaoAtual is { } n
             ? await _cardapio!.ListarItensDaSessaoAsync(n.Id)
             : [];
         // The header texts are only rewritten when a session exists. Otherwise they keep stale
         // values, but PnlSessao is hidden in that state.
-        if (_no is { } no)
+        if (_sessaoAtual is { } sessao)
         {
-            TxtSessaoTitulo.Text = no.Titulo;
-            TxtSessaoDetalhe.Text = no.Detalhe;
-            TxtSessaoVazia.Text = "A sessão \"" + no.Nome
+            TxtSessaoTitulo.Text = sessao.Titulo;
+            TxtSessaoDetalhe.Text = sessao.Detalhe;
+            TxtSessaoVazia.Text = "A sessão \"" + sessao.Nome
                                 + "\" ainda não tem produtos. Adicione os que o garçom pode lançar nela.";
         }
 
@@ -330,11 +330,11 @@ public partial class CardapioPainel : UserControl, IPainelComanda
         }
         // Changes the session without reloading the lists. Only the open session's rows are
         // fetched.
-        _no = LstSessoes.SelectedItem as SessaoExibicao;
-        // Clearing the search filters the old rows once, before CarregarNoAsync applies the filter
+        _sessaoAtual = LstSessoes.SelectedItem as SessaoExibicao;
+        // Clearing the search filters the old rows once, before CarregarSessaoAsync applies the filter
         // again to the new ones.
         TxtBusca.Clear();
-        await ComTratamentoAsync(CarregarNoAsync);
+        await ComTratamentoAsync(CarregarSessaoAsync);
     }
 
     // ------------------------------------------------------------------
@@ -496,7 +496,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
         }
         Mostrar("Cardápio renomeado. Os tablets recebem o novo nome em alguns segundos.", Tom.Ok);
         Alterou?.Invoke();
-        await ComTratamentoAsync(() => RecarregarAsync(alvo.Id, _no?.Id));
+        await ComTratamentoAsync(() => RecarregarAsync(alvo.Id, _sessaoAtual?.Id));
     }
 
     private async void AlternarAtivoCardapio()
@@ -523,7 +523,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
                 Alterou?.Invoke();
             }
             // Reloads even on failure so the screen matches what the service now holds.
-            await RecarregarAsync(alvo.Id, _no?.Id);
+            await RecarregarAsync(alvo.Id, _sessaoAtual?.Id);
         });
     }
 
@@ -571,7 +571,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
             {
                 Alterou?.Invoke();
             }
-            await RecarregarAsync(alvo.Id, _no?.Id);
+            await RecarregarAsync(alvo.Id, _sessaoAtual?.Id);
         });
     }
 
@@ -650,10 +650,10 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
     private void BtnMaisSessao_Click(object sender, RoutedEventArgs e)
     {
-        var temAlvo = _no is not null;
+        var temAlvo = _sessaoAtual is not null;
         AbrirMenu(BtnMaisSessao,
             ("Editar nome, ícone e setor...", EditarSessao, temAlvo),
-            (_no is { Ativo: false } ? "Ativar esta sessão" : "Desativar esta sessão (some do tablet, os produtos ficam)", AlternarAtivoSessao, temAlvo),
+            (_sessaoAtual is { Ativo: false } ? "Ativar esta sessão" : "Desativar esta sessão (some do tablet, os produtos ficam)", AlternarAtivoSessao, temAlvo),
             ("Excluir esta sessão...", ExcluirSessao, temAlvo),
             (null, null, false),
             ("Mover para cima na lista", () => MoverSessaoAsync(-1), temAlvo),
@@ -662,7 +662,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
     private async void EditarSessao()
     {
-        if (_no is not { } sessao)
+        if (_sessaoAtual is not { } sessao)
         {
             return;
         }
@@ -686,7 +686,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
     private async void AlternarAtivoSessao()
     {
-        if (_no is not { } sessao)
+        if (_sessaoAtual is not { } sessao)
         {
             return;
         }
@@ -709,7 +709,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
     private async void ExcluirSessao()
     {
-        if (_no is not { } sessao)
+        if (_sessaoAtual is not { } sessao)
         {
             return;
         }
@@ -734,7 +734,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
     private async void MoverSessaoAsync(int delta)
     {
-        if (_no is not { } sessao)
+        if (_sessaoAtual is not { } sessao)
         {
             return;
         }
@@ -759,7 +759,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
 
     private async void BtnAdicionarProdutos_Click(object sender, RoutedEventArgs e)
     {
-        if (_no is not { } destino)
+        if (_sessaoAtual is not { } destino)
         {
             return;
         }
@@ -855,7 +855,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
     {
         // The current session is excluded. With a single session, the menu shows only a disabled
         // hint.
-        var destinos = _sessoes.Where(s => _no is null || s.Id != _no.Id).ToList();
+        var destinos = _sessoes.Where(s => _sessaoAtual is null || s.Id != _sessaoAtual.Id).ToList();
         if (destinos.Count == 0)
         {
             AbrirMenu(BtnMoverPara, ("Crie outra sessão primeiro (botão Nova sessão)", null, false));
@@ -891,7 +891,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
                 Alterou?.Invoke();
             }
             // The source session stays open, so the moved rows disappear from the grid.
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
         });
     }
 
@@ -916,7 +916,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
             {
                 Alterou?.Invoke();
             }
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
         });
     }
 
@@ -974,7 +974,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
                 Alterou?.Invoke();
             }
             // Reloading rebuilds the rows, which drops the grid selection.
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
         });
     }
 
@@ -998,7 +998,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
             {
                 Alterou?.Invoke();
             }
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
         });
     }
 
@@ -1035,7 +1035,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
             // The reload replaces every row object, so the moved product is found again by id,
             // reselected and scrolled into view. This lets the user press ▲ or ▼ repeatedly. If a
             // search filter hides it, nothing is selected.
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
             var nova = _visiveis.FirstOrDefault(l => l.ProdutoId == id);
             if (nova is not null)
             {
@@ -1065,7 +1065,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
             {
                 Alterou?.Invoke();
             }
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
         });
     }
 
@@ -1087,7 +1087,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
             {
                 Alterou?.Invoke();
             }
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
         });
     }
 
@@ -1110,7 +1110,7 @@ public partial class CardapioPainel : UserControl, IPainelComanda
             {
                 Alterou?.Invoke();
             }
-            await RecarregarAsync(_cardapioId, _no?.Id);
+            await RecarregarAsync(_cardapioId, _sessaoAtual?.Id);
         });
     }
 

@@ -172,7 +172,7 @@ namespace PDV_Galdelia.Views
         /// visible at any time.
         /// </summary>
         private IPainelComanda PainelAtivo => PnlMesas.Visibility == Visibility.Visible
-            ? (IPainelComanda)PnlMesas
+            ? PnlMesas
             : PnlCardapio;
 
         // ─────────────────────────────────────────────────────────────────

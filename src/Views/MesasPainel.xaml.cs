@@ -167,7 +167,7 @@ namespace PDV_Galdelia.Views
                 // Ordinal keys, so "07" and "7" count as different numbers. The range below only
                 // produces plain digits, which means an existing "07" is not matched and creation
                 // of "7" is left to the service to accept or refuse.
-                Dictionary<string, MesaExibicao> porNumero = existentes.ToDictionary(m => m.Numero, m => m, StringComparer.Ordinal);
+                Dictionary<string, MesaExibicao> porNumero = existentes.ToDictionary(m => m.Numero, StringComparer.Ordinal);
 
                 int criadas = 0;
                 int jaExistiam = 0;
@@ -197,10 +197,10 @@ namespace PDV_Galdelia.Views
 
                     // Creation goes one table at a time and stops at the first failure. Tables
                     // already created in this run stay created, and the message says how many.
-                    ComandaLanResultado<MesaExibicao> cri = await _cadastro.CriarAsync(numero, null);
-                    if (!cri.Sucesso)
+                    ComandaLanResultado<MesaExibicao> criacao = await _cadastro.CriarAsync(numero, null);
+                    if (!criacao.Sucesso)
                     {
-                        MostrarResultado($"Parei na mesa {numero}: {cri.Erro ?? "não foi possível criar."} "
+                        MostrarResultado($"Parei na mesa {numero}: {criacao.Erro ?? "não foi possível criar."} "
                             + (criadas > 0 ? $"As {criadas} mesas anteriores foram criadas." : "Nenhuma mesa foi criada."), Tom.Erro);
                         // Alterou fires only when something was actually written, even on the
                         // failure path.
@@ -317,7 +317,7 @@ namespace PDV_Galdelia.Views
 
         private void BtnRenomear_Click(object sender, RoutedEventArgs e)
         {
-            if (!(ObterLinha(sender) is MesaExibicao mesa))
+            if (ObterLinha(sender) is not MesaExibicao mesa)
             {
                 return;
             }
@@ -355,7 +355,7 @@ namespace PDV_Galdelia.Views
 
         private async void BtnExcluir_Click(object sender, RoutedEventArgs e)
         {
-            if (!(ObterLinha(sender) is MesaExibicao mesa))
+            if (ObterLinha(sender) is not MesaExibicao mesa)
             {
                 return;
             }
