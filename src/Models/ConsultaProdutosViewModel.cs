@@ -97,16 +97,16 @@ namespace PDV_Galdelia.Models
                 produtos.Select(p => new ProdutoConsultaViewModel(p, _itensDaVenda))
             );
 
-            // 3. Configura a View
+            // Configura a View
             ProdutosView = CollectionViewSource.GetDefaultView(_listaMestraProdutos);
             // The view wraps the master collection, so later Clear and Add calls show up in the
             // grid.
             ProdutosView.Filter = item => item is ProdutoConsultaViewModel produtoVM && FiltrarProdutos(produtoVM);
 
-            // 4. Inicializa o filtro com o termo de busca da NewSaleWindow
+            // Inicializa o filtro com o termo de busca da NewSaleWindow
             TermoFiltro = termoDeBuscaInicial;
 
-            // 5. Ordena por padrão
+            // Ordena por padrão
             OrdenarPor(nameof(Produto.Descricao));
         }
         #endregion
@@ -154,7 +154,7 @@ namespace PDV_Galdelia.Models
             // Carrega a configuração de controle de estoque
             var configValor = await DatabaseService.Instance.LerConfigAsync("PermitirVendaEstoqueZero");
             // A missing or unreadable setting defaults to true, which shows every product.
-            _podeExibirEstoqueZero = bool.TryParse(configValor, out bool isTrue) ? isTrue : true;
+            _podeExibirEstoqueZero = bool.TryParse(configValor, out bool permite) ? permite : true;
 
             // Acessa a lista pública do serviço
             var produtos = _produtoService.GetProdutos();
@@ -218,12 +218,12 @@ namespace PDV_Galdelia.Models
 
             // Both sides are upper-cased, so matching ignores case. Descricao and Id are used
             // without a null check, so a null in either throws.
-            var filtroLower = TermoFiltro.ToUpper();
+            var filtroUpper = TermoFiltro.ToUpper();
 
             // Filtra pelo ViewModel
-            return produtoVM.Descricao.ToUpper().Contains(filtroLower)
-                   || (produtoVM.CodigoBarras != null && produtoVM.CodigoBarras.ToUpper().Contains(filtroLower))
-                   || produtoVM.Id.ToUpper().Contains(filtroLower);
+            return produtoVM.Descricao.ToUpper().Contains(filtroUpper)
+                   || (produtoVM.CodigoBarras != null && produtoVM.CodigoBarras.ToUpper().Contains(filtroUpper))
+                   || produtoVM.Id.ToUpper().Contains(filtroUpper);
         }
 
         /// <summary>

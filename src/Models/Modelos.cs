@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using PDV_Galdelia.Models.Entities;
 
 namespace PDV_Galdelia.Models

@@ -43,14 +43,14 @@ namespace PDV_Galdelia.Views
         private static bool _cacheCarregado = false;
 
         // --- VARIÁVEIS E CONSTRUTOR PADRÃO ---
-        private readonly ItemVendaPagamento _ItemVendaPagamento;
+        private readonly ItemVendaPagamento _itemVendaPagamento;
         private readonly IDialogService _dialogService;
         private readonly DatabaseService _dbService;
         private readonly ConfigBalancaService _configBalancaService;
         private readonly VendaService _vendaService;
 
         public ConfiguracaoWindow(
-            ItemVendaPagamento ItemVendaPagamento,
+            ItemVendaPagamento itemVendaPagamento,
             IDialogService dialogService,
             DatabaseService dbService,
             ConfigBalancaService configBalancaService,
@@ -62,7 +62,7 @@ namespace PDV_Galdelia.Views
             // rendered the preview, so the user never sees it half built. Opacity returns to 1 at
             // the end of Loaded.
             this.Opacity = 0;
-            _ItemVendaPagamento = ItemVendaPagamento;
+            _itemVendaPagamento = itemVendaPagamento;
             _dialogService = dialogService;
             _dbService = dbService;
             _configBalancaService = configBalancaService;
@@ -112,7 +112,7 @@ namespace PDV_Galdelia.Views
             }
             else
             {
-                // MAGIA 3: Paralelismo. Busca impressoras e portas COM simultaneamente
+                // Busca impressoras e portas COM simultaneamente
                 var taskImpressoras = Task.Run(() => PrinterSettings.InstalledPrinters.Cast<string>().ToList());
                 var taskPortas = Task.Run(() => SerialPort.GetPortNames().ToList());
 
@@ -660,7 +660,7 @@ namespace PDV_Galdelia.Views
 
         private void AtualizarPreview_Event(object sender, RoutedEventArgs e) => RenderizarPreviewDinamico();
 
-        // MAGIA 2: Especializando o método de eventos de mudança de valor do Slider
+        // Especializando o método de eventos de mudança de valor do Slider
         private void AtualizarPreview_Event(object sender, RoutedPropertyChangedEventArgs<double> e) => RenderizarPreviewDinamico();
 
         private async void RenderizarPreviewDinamico()
@@ -674,8 +674,8 @@ namespace PDV_Galdelia.Views
                 Venda dadosTeste = new Venda { Id = 123456, DataVenda = DateTime.Now, ValorTotal = 150.00m };
                 var itensTeste = new List<ItemVenda>
                 {
-                    new ItemVenda { Produto = new Models.Entities.Produto { Id = "101" }, Descricao = "PRODUTO TESTE 1", Quantidade = 1, ValorUnitario = 50.00m },
-                    new ItemVenda { Produto = new Models.Entities.Produto { Id = "102" }, Descricao = "PRODUTO TESTE 2", Quantidade = 2, ValorUnitario = 50.00m }
+                    new ItemVenda { Produto = new Produto { Id = "101" }, Descricao = "PRODUTO TESTE 1", Quantidade = 1, ValorUnitario = 50.00m },
+                    new ItemVenda { Produto = new Produto { Id = "102" }, Descricao = "PRODUTO TESTE 2", Quantidade = 2, ValorUnitario = 50.00m }
                 };
                 var pagamentosTeste = new List<ItemVendaPagamento> { new ItemVendaPagamento { FormaPagamento = "01", Valor = 150.00m } };
 
@@ -684,7 +684,6 @@ namespace PDV_Galdelia.Views
                 string formatoEmissao = (TipoEmissaoComboBox?.SelectedItem as ComboBoxItem)?.Tag?.ToString() == "F" ? "F" : "G";
                 string textoDoLayout;
 
-                // O Layout agora vira Task
                 if (formatoEmissao == "G")
                     textoDoLayout = await new CupomGerencialService().GerarCupomAsync(dadosTeste, itensTeste, pagamentosTeste);
                 else
@@ -709,7 +708,7 @@ namespace PDV_Galdelia.Views
                 flowDoc.ColumnWidth = larguraMm;
                 flowDoc.ColumnGap = 0;
 
-                // MAGIA 1: Memory Stream em vez de HD no WPF
+                // Memory Stream em vez de HD no WPF
                 var ms = new System.IO.MemoryStream();
                 var package = System.IO.Packaging.Package.Open(ms, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
                 var packUri = new Uri("pack://PreviewEmMemoria.xps");
@@ -830,7 +829,7 @@ namespace PDV_Galdelia.Views
                 Venda vendaTeste = new Venda { Id = 999999, DataVenda = DateTime.Now, ValorTotal = 50.00m, ValorTotalDesconto = 5.00m, CpfNota = "123.456.789-00" };
                 var itensTeste = new List<ItemVenda>
                 {
-                    new ItemVenda { Produto = new Models.Entities.Produto { Id = "101", Descricao = "COCA COLA 2L" }, Descricao = "COCA COLA 2L", Quantidade = 1, ValorUnitario = 12.00m }
+                    new ItemVenda { Produto = new Produto { Id = "101", Descricao = "COCA COLA 2L" }, Descricao = "COCA COLA 2L", Quantidade = 1, ValorUnitario = 12.00m }
                 };
                 var pagamentosTeste = new List<ItemVendaPagamento> { new ItemVendaPagamento { FormaPagamento = "01", Valor = 12.00m } };
 

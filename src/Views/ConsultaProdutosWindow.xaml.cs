@@ -48,7 +48,7 @@ namespace PDV_Galdelia.Views
             _vendaService = vendaService;
             _usuarioId = usuarioId;
 
-            // 2. INICIALIZAÇÃO DO VIEWMODEL
+            // INICIALIZAÇÃO DO VIEWMODEL
             _viewModel = new ConsultaProdutosViewModel(produtoService, itensDaVenda, termoDeBuscaInicial, operacao);
             this.DataContext = _viewModel;
 

@@ -255,7 +255,7 @@ namespace PDV_Galdelia.Views
             {
                 // The shift stock cache is cleared only when the register is closed, not for a
                 // plain withdrawal.
-                Services.Data.EstoqueTurnoCacheService.Instance.LimparTurno();
+                EstoqueTurnoCacheService.Instance.LimparTurno();
             }
             this.Close();
 

@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
-using PDV_Galdelia.Models.DTOs;
 
 namespace PDV_Galdelia.Models.DTOs
 {

@@ -243,7 +243,7 @@ namespace PDV_Galdelia.Models.ViewModels
 
         public async void RecarregarListaMestra()
         {
-            string permitirZero = await Services.Data.DatabaseService.Instance.LerConfigAsync("PermitirVendaEstoqueZero");
+            string permitirZero = await DatabaseService.Instance.LerConfigAsync("PermitirVendaEstoqueZero");
             // A missing or unparsable setting defaults to showing zero-stock products.
             _podeExibirEstoqueZero = bool.TryParse(permitirZero, out bool permite) ? permite : true;
 
