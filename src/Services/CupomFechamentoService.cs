@@ -37,7 +37,7 @@ namespace PDV_Galdelia.Services.Business
             var sb = new System.Text.StringBuilder();
 
             // Configuração de Largura (Padrão 80mm = 48 colunas)
-            int larguraCupom = 48;
+            int larguraCupom = LarguraCupom;
             string tracejado = new string('-', larguraCupom);
 
             AdicionarCabecalho(sb, "FECHAMENTO DE CAIXA", sessao);
@@ -141,11 +141,11 @@ namespace PDV_Galdelia.Services.Business
         private void AdicionarCabecalho(System.Text.StringBuilder sb, string titulo, SessaoCaixa sessao)
         {
             int larguraCupom = LarguraCupom;
-            string doubiteTracejado = new string('=', larguraCupom);
+            string tracejadoDuplo = new string('=', larguraCupom);
 
-            sb.AppendLine(doubiteTracejado);
+            sb.AppendLine(tracejadoDuplo);
             sb.AppendLine(Centralizar(titulo, larguraCupom));
-            sb.AppendLine(doubiteTracejado);
+            sb.AppendLine(tracejadoDuplo);
 
             // This is the print time, not the session's DataFechamento.
             sb.AppendLine($"DATA: {DateTime.Now:dd/MM/yyyy HH:mm:ss}");
@@ -199,10 +199,10 @@ namespace PDV_Galdelia.Services.Business
         private void AdicionarRodape(System.Text.StringBuilder sb)
         {
             int larguraCupom = LarguraCupom;
-            string doubiteTracejado = new string('=', larguraCupom);
-            sb.AppendLine(doubiteTracejado);
+            string tracejadoDuplo = new string('=', larguraCupom);
+            sb.AppendLine(tracejadoDuplo);
             sb.AppendLine(Centralizar("FIM DO RELATÓRIO", larguraCupom));
-            sb.AppendLine(doubiteTracejado);
+            sb.AppendLine(tracejadoDuplo);
         }
 
         /// <summary>
@@ -233,12 +233,12 @@ namespace PDV_Galdelia.Services.Business
             }
 
             // Enviar para impressora
-            await System.Threading.Tasks.Task.Run(() => ImprimirRaw(impressora, conteudoFinal));
+            await Task.Run(() => ImprimirRaw(impressora, conteudoFinal));
             // Aguarda 3 segundos extras antes de fechar o processo para garantir que a Windows processou o buffer
-            await System.Threading.Tasks.Task.Delay(3000);
+            await Task.Delay(3000);
         }
 
-        internal static string Centralizar(string texto, int largura = 48)
+        internal static string Centralizar(string texto, int largura = LarguraCupom)
         {
             if (texto.Length >= largura) return texto;
             // Pads on the left only. "FECHAMENTO DE CAIXA" has 19 characters, so (48 - 19) / 2 =
@@ -247,7 +247,7 @@ namespace PDV_Galdelia.Services.Business
             return new string(' ', espacos) + texto;
         }
 
-        internal static string FormatarLinhaValores(string label, decimal valor, int largura = 48)
+        internal static string FormatarLinhaValores(string label, decimal valor, int largura = LarguraCupom)
         {
             string valorStr = valor.ToString("C", new System.Globalization.CultureInfo("pt-BR"));
             // Dots fill the gap up to the width. "(+) TOTAL VENDAS:" (17) and "R$ 350,00" (9)

@@ -328,8 +328,7 @@ namespace PDV_Galdelia.Services.Data
 
         public async Task<string?> LerLogoBase64Async()
         {
-            var logo = await LerConfigAsync(LogoBase64Key);
-            return logo;
+            return await LerConfigAsync(LogoBase64Key);
         }
     }
 }

@@ -3,8 +3,6 @@ using PDV_Galdelia.Models.Entities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Media.Effects;
 
 namespace PDV_Galdelia.Services.Data
 {

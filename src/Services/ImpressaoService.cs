@@ -59,7 +59,7 @@ namespace PDV_Galdelia.Services.Hardware
                 // responsive.
                 await Task.Run(() =>
                 {
-                    using (var document = PdfiumViewer.PdfDocument.Load(caminhoPdf))
+                    using (var document = PdfDocument.Load(caminhoPdf))
                     using (var printDoc = new PrintDocument())
                     {
                         printDoc.PrinterSettings.PrinterName = nomeImpressora;

@@ -112,7 +112,7 @@ namespace PDV_Galdelia.Services.Business
                                             Preco = excluded.Preco,
                                             Estoque = excluded.Estoque";
 
-                    // MELHORIA: Elimina possíveis duplicidades vindas da mesma paginação, mantendo o primeiro encontrado e sanitizando o código para Null
+                    // Elimina possíveis duplicidades vindas da mesma paginação, mantendo o primeiro encontrado e sanitizando o código para Null
                     var produtosSemDuplicidade = produtosDaPagina
                         .Select(p => 
                         {
@@ -329,7 +329,7 @@ namespace PDV_Galdelia.Services.Business
                 {
                     try
                     {
-                        // MELHORIA: Elimina possíveis duplicidades vindas da mesma paginação, mantendo o primeiro encontrado e sanitizando o código para Null
+                        // Elimina possíveis duplicidades vindas da mesma paginação, mantendo o primeiro encontrado e sanitizando o código para Null
                         var produtosSemDuplicidade = produtosDaPagina
                             .Select(p => 
                             {

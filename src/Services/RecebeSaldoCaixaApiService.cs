@@ -58,9 +58,7 @@ namespace PDV_Galdelia.Services
                 response.EnsureSuccessStatusCode();
 
                 string jsonResposta = await response.Content.ReadAsStringAsync();
-                var resultado = JsonSerializer.Deserialize<RespostaSaldoApi>(jsonResposta);
-
-                return resultado;
+                return JsonSerializer.Deserialize<RespostaSaldoApi>(jsonResposta);
             }
             catch (Exception )
             {

@@ -151,7 +151,7 @@ namespace PDV_Galdelia.Services.Business
                     }
                 }
 
-                // 2. Se não houver vendas, retorna a lista vazia
+                // Se não houver vendas, retorna a lista vazia
                 if (vendasDict.Count == 0)
                 {
                     // Returning here also avoids an "IN ()" clause, which SQLite rejects as a
@@ -159,7 +159,7 @@ namespace PDV_Galdelia.Services.Business
                     return new List<VendaPendente>();
                 }
 
-                // 3. Busca TODOS os itens dessas vendas
+                // Busca TODOS os itens dessas vendas
                 using (var cmdItens = connection.CreateCommand())
                 {
                     // Ids come from the database as longs, so joining them into the IN list puts
@@ -295,13 +295,13 @@ namespace PDV_Galdelia.Services.Business
                     }
                 }
 
-                // 2. Se não houver vendas, retorna a lista vazia
+                // Se não houver vendas, retorna a lista vazia
                 if (vendasDict.Count == 0)
                 {
                     return new List<VendaPendente>();
                 }
 
-                // 3. Busca TODOS os itens dessas vendas
+                // Busca TODOS os itens dessas vendas
                 using (var cmdItens = connection.CreateCommand())
                 {
                     // Built from long keys, so only digits and commas reach the SQL text.

@@ -56,7 +56,7 @@ namespace PdfiumViewer
             IntPtr hdc = graphics.GetHdc();
             try
             {
-                pagina.RenderDeviceContext(hdc, bounds, (RenderFlags)(int)flags);
+                pagina.RenderDeviceContext(hdc, bounds, (RenderFlags)flags);
             }
             finally
             {

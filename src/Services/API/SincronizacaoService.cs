@@ -119,13 +119,13 @@ namespace PDV_Galdelia.Services.API
 
             foreach (var venda in vendas)
             {
-                var respostaItem = MontarEnvio(venda, rpo, idUsuario);
+                var envio = MontarEnvio(venda, rpo, idUsuario);
 
-                var (Status, Corpo) = await VendaApiService.EnviarVendaAsync(respostaItem);
+                var (status, _) = await VendaApiService.EnviarVendaAsync(envio);
 
-                // A status of 0 is the only outcome that marks the sale as synced; other statuses
+                // Aceita is the only outcome that marks the sale as synced; other statuses
                 // leave it for retry.
-                if (Status == 0)
+                if (status == VendaApiService.Aceita)
                 {
                     await _vendaService.MarcarVendaComoSincronizadaAsync(venda.IdVendaLocal);
                 }
